@@ -620,7 +620,7 @@ public sealed class Access : IDisposable
         // One video peer per session; the profile lookup above rejects an unknown quality before
         // any peer is created.
         if (videoPeers.ContainsKey(session.Hash)) throw new AccessException(409, L.T("Video este deja pornit."));
-        var peer = VideoPeer.Create(true, session.Ip == "127.0.0.1" ? System.Net.IPAddress.Loopback : null, quality is ImageQuality.Hd or ImageQuality.Uhd4k);
+        var peer = VideoPeer.Create(true, session.Ip == "127.0.0.1" ? System.Net.IPAddress.Loopback : null, quality is ImageQuality.Ultrawide or ImageQuality.Triple);
         try
         {
             if (peer.setRemoteDescription(new SIPSorcery.Net.RTCSessionDescriptionInit { type = SIPSorcery.Net.RTCSdpType.offer, sdp = remote })

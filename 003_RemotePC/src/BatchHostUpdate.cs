@@ -51,4 +51,68 @@ internal static class BatchHostUpdate
                 throw new ArgumentException(L.T("Ai selectat aceeași gazdă de două ori. Alege fie adresa locală, fie cea externă: ") + computers[i].Name);
         }
     }
+
+    /// <summary>
+    /// Updates one host with the shared package: begin, upload in 1 MiB chunks, prepare, wait for
+    /// the host's verification, install, then reconnect and wait for the host to report the
+    /// outcome. Until the install is sent, a failure or stop cancels the host's job; after it, a
+    /// stop or a host that does not answer within three minutes gives "unconfirmed".
+    /// </summary>
+    internal static async Task<HostUpdateResult> Run(IHostUpdateTarget target, Stream package, Version version, Action<string> status, CancellationToken ct)
+    {
+        status(L.T("transfer pachet…"));
+        // The same stream serves every host of the batch, so each upload starts from the beginning.
+        package.Position = 0;
+        UpdateState state = await target.Begin(package.Length, ct);
+        try
+        {
+            var buffer = new byte[1_048_576];
+            long offset = 0;
+            for (int read; (read = await package.ReadAsync(buffer, ct)) > 0; offset += read)
+            {
+                await target.Chunk(state.Id, offset, buffer, read, ct);
+                status(L.F($"transfer pachet {(offset + read) * 100 / package.Length}%"));
+            }
+            status(L.T("verificare pe gazdă…"));
+            await target.Action(state.Id, "prepare", ct);
+            for (; ; await Task.Delay(1000, ct))
+            {
+                state = await target.Status(ct) ?? throw new InvalidOperationException(L.T("Gazda nu a confirmat starea actualizării."));
+                if (state.Phase == "ready") break;
+                if (state.Phase is "cancelled" or "failed" or "succeeded" or "rolled_back") return new(state.Phase, state.Message);
+            }
+        }
+        catch
+        {
+            // Best effort within four seconds, as HostUpdateWindow does when it is closed early.
+            try { using var stop = new CancellationTokenSource(4000); await target.Action(state.Id, "cancel", stop.Token); } catch { }
+            throw;
+        }
+        status(L.F($"instalare {version}…"));
+        await target.Action(state.Id, "install", ct);
+        var deadline = DateTime.UtcNow.AddMinutes(3);
+        try
+        {
+            // The install restarts the host service, so failed requests are expected until it is back.
+            while (DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(3000, ct);
+                try
+                {
+                    await target.Reconnect(ct);
+                    var now = await target.Status(ct);
+                    if (now is null || now.Id != state.Id) continue;
+                    if (now.Phase == "succeeded")
+                        return System.Version.TryParse(now.Version, out var installed) && installed == version
+                            ? new(now.Phase, L.F($"actualizată la {version}"))
+                            : new("unconfirmed", L.F($"Neconfirmat: gazda raportează versiunea {now.Version}, nu {version}."));
+                    if (now.Phase is "rolled_back" or "failed" or "cancelled") return new(now.Phase, now.Message);
+                    status(L.T("instalare în curs…"));
+                }
+                catch (Exception) when (!ct.IsCancellationRequested) { status(L.T("aștept repornirea gazdei…")); }
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        return new("unconfirmed", L.T("Neconfirmat: instalarea a fost trimisă, dar gazda nu a raportat rezultatul. Verifică gazda înainte de a retrimite pachetul."));
+    }
 }

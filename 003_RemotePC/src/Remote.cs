@@ -28,6 +28,15 @@ public sealed class RemoteScreen : Control
     internal long PaintedFrames => paintedFrames;
     private readonly HScrollBar horizontal;
     private readonly VScrollBar vertical;
+    public RemoteScreen()
+    {
+        horizontal = new() { Visible = false, TabStop = false }; vertical = new() { Visible = false, TabStop = false };
+        // ValueChanged rather than Scroll, so ScrollBy's wheel scrolling also repaints.
+        horizontal.ValueChanged += (_, _) => Invalidate(); vertical.ValueChanged += (_, _) => Invalidate();
+        Controls.Add(horizontal); Controls.Add(vertical);
+        // Retries a GPU paint that found the device busy; OnPaint starts the timer again if needed.
+        repaint.Tick += (_, _) => { repaint.Stop(); Invalidate(); };
+    }
     private Image? frame;
     private Size frameSize;
     private bool actualSize, arranging, printing, gpuSelected;

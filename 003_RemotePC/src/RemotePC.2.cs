@@ -300,6 +300,11 @@ namespace RemotePC
         private string? pendingId;
         private bool running, committed;
         private string? jobId;
+        /// <summary>
+        /// Asks before any package leaves this Viewer; the host must already let enrolled Viewers send
+        /// signed updates, and the install itself is confirmed again once the host has verified it.
+        /// </summary>
+        private static Task<bool> ConfirmClientMemberUpdate(HostUpdateWindow owner) => Task.FromResult(MessageBox.Show(owner, L.F($"Trimiți pachetul către {owner.hostName}?\n\nGazda trebuie să permită deja actualizări semnate din Viewerele înrolate (Administrare). Înrolările se păstrează; instalarea se confirmă separat după verificare."), L.T("Actualizare gazdă"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         private static string PhaseText(string phase) => phase switch { "uploading" => "transfer", "verifying" => "verificare", "ready" => L.T("pregătită"), "installing" => "instalare", "succeeded" => L.T("reușită"), "rolled_back" => L.T("revenire la versiunea anterioară"), "failed" => L.T("eșuată"), "cancelled" => L.T("anulată"), _ => L.T("în curs") };
         private async Task Upload()
         {
@@ -324,7 +329,7 @@ namespace RemotePC
                 // fails before anything is sent.
                 var manifest = await Task.Run(() => UpdatePackage.ReadArchive(dialog.FileName, null, null, false), timeout.Token);
                 info.Text = L.F($"Transfer pachet {manifest.Version}…");
-                var state = await connection.UpdateBegin(new FileInfo(dialog.FileName).Length, timeout.Token);
+                var state = await connection.BeginUpdate(new FileInfo(dialog.FileName).Length, timeout.Token);
                 jobId = state.Id;
                 using (var source = File.OpenRead(dialog.FileName))
                 {
@@ -335,14 +340,14 @@ namespace RemotePC
                         try { read = await source.ReadAsync(buffer, timeout.Token); }
                         catch (EndOfStreamException) { read = 0; }
                         if (read == 0) break;
-                        state = await connection.UpdateChunk(state.Id, state.Received, buffer.AsMemory(0, read).ToArray(), timeout.Token);
+                        await connection.UploadUpdate(state.Id, state.Received, buffer, read, timeout.Token); state = state with { Received = state.Received + read };
                         // Progress is clamped because state.Received * 100 / state.Total reaches
                         // exactly 100 only at the end; for example, 3 MiB of 4 MiB gives 75.
                         progress.Value = Math.Min(progress.Maximum, (int)(state.Received * 100 / state.Total));
                     }
                 }
                 info.Text = L.T("Verificare semnări pe gazdă…");
-                await connection.UpdatePrepare(state.Id, timeout.Token);
+                await connection.UpdateAction(state.Id, "prepare", timeout.Token);
                 for (; ; await Task.Delay(1000, timeout.Token))
                 {
                     state = await connection.UpdateStatus(timeout.Token) ?? throw new InvalidOperationException(L.T("Gazda nu a confirmat starea actualizării."));
@@ -360,7 +365,7 @@ namespace RemotePC
                     // committed is set before closing so FormClosed does not send a cancel for a
                     // job that is already installing.
                     committed = true;
-                    await connection.DisposeAsync();
+                    // The connection is the camera window's own; it stays open so that window reconnects after the install.
                     Close();
                     return;
                 }

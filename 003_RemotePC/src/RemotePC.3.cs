@@ -271,6 +271,51 @@ sealed class SmoothFrameScaler : IDisposable
     nint outputBuffer;
     int inputStride, outputStride;
 
+    /// <summary>
+    /// Enlarges a frame with FFmpeg's bicubic scaler into a bitmap the scaler owns, valid until the
+    /// next call or Dispose. Returns null when FFmpeg cannot scale, and from then on, so the caller
+    /// draws through GDI instead.
+    /// </summary>
+    internal unsafe Bitmap? Scale(Bitmap bitmap, Size size)
+    {
+        if (unavailable || size.Width <= 0 || size.Height <= 0) return null;
+        var format = bitmap.PixelFormat;
+        var bytesPerPixel = format == PixelFormat.Format24bppRgb ? 3 : 4;
+        try
+        {
+            VideoRuntime.Ensure();
+            if (context is null || sourceSize != bitmap.Size || sourceFormat != format || output?.Size != size)
+            {
+                DisposeBuffers();
+                // Rows aligned to 32 bytes suit FFmpeg's vector code.
+                inputStride = (bitmap.Width * bytesPerPixel + 31) & ~31;
+                outputStride = (size.Width * 4 + 31) & ~31;
+                context = ffmpeg.sws_getContext(bitmap.Width, bitmap.Height, bytesPerPixel == 3 ? AVPixelFormat.AV_PIX_FMT_BGR24 : AVPixelFormat.AV_PIX_FMT_BGRA,
+                    size.Width, size.Height, AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BICUBIC, null, null, null);
+                if (context is null) throw new NotSupportedException("No FFmpeg scaler for this frame");
+                inputBuffer = Marshal.AllocHGlobal(checked(inputStride * bitmap.Height));
+                outputBuffer = Marshal.AllocHGlobal(checked(outputStride * size.Height));
+                // The bitmap wraps outputBuffer, which is why DisposeBuffers disposes it first.
+                output = new Bitmap(size.Width, size.Height, outputStride, PixelFormat.Format32bppRgb, outputBuffer);
+                sourceSize = bitmap.Size; sourceFormat = format;
+            }
+            var data = bitmap.LockBits(new(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, format);
+            try
+            {
+                // Stepping by Stride also covers bottom-up bitmaps, whose Scan0 is the top row.
+                for (var row = 0; row < bitmap.Height; row++)
+                    Buffer.MemoryCopy((void*)(data.Scan0 + row * data.Stride), (void*)(inputBuffer + row * inputStride), inputStride, bitmap.Width * bytesPerPixel);
+            }
+            finally { bitmap.UnlockBits(data); }
+            ffmpeg.sws_scale(context, [(byte*)inputBuffer], [inputStride], 0, bitmap.Height, [(byte*)outputBuffer], [outputStride]);
+            return output;
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or NotSupportedException or InvalidOperationException)
+        {
+            unavailable = true; DisposeBuffers(); return null;
+        }
+    }
+
     unsafe void DisposeBuffers()
     {
         // Each pointer is nulled after freeing, so calling DisposeBuffers twice frees nothing

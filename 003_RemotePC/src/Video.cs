@@ -142,11 +142,11 @@ internal sealed class VideoReceiver : IDisposable
         try { rtpSocket.ReceiveBufferSize = Math.Max(rtpSocket.ReceiveBufferSize, 4 * 1024 * 1024); }
         catch (SocketException) { }
         receiveBufferBytes = rtpSocket.ReceiveBufferSize;
-        decodeQueue = new(Decode, cleanupInsideDecode: () =>
+        decodeQueue = new(Decode, cleanup: () =>
         {
             decoder?.Dispose();
             decoder = null;
-        }, resetInsideDecode: () =>
+        }, reset: () =>
         {
             // Require a keyframe; a delta against the lost frame would otherwise
             // reproduce the corruption.

@@ -63,7 +63,7 @@ sealed class ViewerUpdateWindow : Form
             // any failure lands in the catch and leaves the archive null.
             var result = await Task.Run(() => {
                 ViewerUpdateInstaller.CopyArchive(open.FileName, copied);
-                var m = UpdatePackage.ReadArchive(copied); UpdatePackage.RequireNewer(m, typeof(ClientWindow).Assembly.GetName().Version!);
+                var m = UpdatePackage.ReadArchive(copied, viewer: true); UpdatePackage.RequireNewer(m, typeof(ClientWindow).Assembly.GetName().Version!, true);
                 return (m.Version, ViewerUpdateInstaller.Hash(copied));
             });
             // The hash is taken from the local copy, so the helper can detect a change to the file
