@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace RemotePC;
@@ -21,6 +23,8 @@ internal static class HostApi
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
+        // Reports start and stop to the service manager when run as the service RemotePCHost.
+        builder.Services.AddWindowsService(options => options.ServiceName = "RemotePCHost");
         builder.WebHost.UseKestrelHttpsConfiguration();
         // The certificate is chosen per handshake, so a renewal or a browser certificate takes
         // effect without a restart.

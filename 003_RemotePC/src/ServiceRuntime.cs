@@ -9,8 +9,30 @@ internal static partial class ServiceRuntime
     internal static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ValnoZa-Service");
 
     /// <summary>
-    /// Placeholder for the service start (the service issue fills it: data folder, licence, storage,
-    /// Access, updates, files, HTTPS API, control and chat pipes, health file).
+    /// Creates the Host's parts in order, serves the HTTPS API and the two local pipes until the
+    /// service manager stops it, then stops them in reverse order.
     /// </summary>
-    internal static void Run(string[] args) => throw new NotImplementedException("ServiceRuntime.Run: to be filled in the service issue.");
+    internal static void Run(string[] args)
+    {
+        var directory = DataDirectory;
+        Directory.CreateDirectory(directory);
+        var audit = new AuditLog(directory);
+        HostLicenseRuntime.Initialize(directory);
+        var storage = new Storage(directory);
+        IDesktop desktop = null!, video = null!; Func<IRemoteAudio>? audio = null; // LEAD: SessionDesktop.Create() once written
+        using var access = new Access(storage, audit, desktop, null, audio, video);
+        access.RestoreAfterLogin();
+        var updates = HostUpdates.Create();
+        var transfer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "ValnoZa");
+        using var files = new FileExchangeStore(transfer, [new(L.T("Transfer ValnoZa"), transfer),
+            .. DriveInfo.GetDrives().Where(d => d.DriveType is DriveType.Fixed or DriveType.Removable).Select(d => new RemoteFolder(d.Name, d.RootDirectory.FullName))]);
+        var app = HostApi.Build(access, updates, files);
+        using var stop = new CancellationTokenSource();
+        var pipes = Task.WhenAll(new LocalServiceControl(access, audit).Serve(stop.Token), HostChatServer.Serve(access, stop.Token));
+        // The health file names this process only once the API listens, which is what the updater
+        // waits for after a swap.
+        app.Lifetime.ApplicationStarted.Register(UpdateInstaller.WriteHealth);
+        try { app.Run(); }
+        finally { stop.Cancel(); try { pipes.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { } }
+    }
 }
