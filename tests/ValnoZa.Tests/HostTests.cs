@@ -19,8 +19,9 @@ public sealed class HostTests : IAsyncLifetime
         public void Release() => Releases++;
     }
 
-    readonly string directory = Directory.CreateTempSubdirectory("valnoza-host-").FullName;
+    readonly string directory = TestHost.Directory();
     readonly ScreenDouble screen = new();
+    Storage storage = null!;
     Access access = null!;
     LocalServiceControl control = null!;
     WebApplication app = null!;
@@ -31,7 +32,8 @@ public sealed class HostTests : IAsyncLifetime
     {
         TestLicense.Grant();
         var audit = new AuditLog(directory);
-        access = new Access(new Storage(directory), audit, screen);
+        storage = new Storage(directory);
+        access = new Access(storage, audit, screen);
         control = new LocalServiceControl(access, audit);
         files = new FileExchangeStore(Path.Combine(directory, "files"));
         app = HostApi.Build(access, new HostUpdates(Path.Combine(directory, "updates"), _ => { }, new Version(1, 0, 0)), files, IPAddress.Loopback, 0);
@@ -47,6 +49,7 @@ public sealed class HostTests : IAsyncLifetime
 
     async Task<(SavedPc Pc, NativeConnection Connection)> Enrolled()
     {
+        Assert.SkipWhen(TestHost.UnderWine, "Wine's schannel cannot serve TLS, so the HTTPS routes run only on Windows.");
         control.Dispatch("enable", true, "admin");
         var code = control.Dispatch("pair", true, "admin").Code!;
         var pc = await ShortPairClient.Enroll(address, code, "Birou");
@@ -80,42 +83,72 @@ public sealed class HostTests : IAsyncLifetime
         Assert.Equal(401, await Status(() => connection.Heartbeat(false)));
     }
 
-    [Fact]
-    public async Task PairingRefusesWrongCodeAndAccessOff()
+    /// <summary>A paired viewer as Storage keeps it, connected straight through Access.</summary>
+    string Connected(string credential = "0123456789abcdef")
     {
-        Assert.Equal(503, await Status(() => ShortPairClient.Enroll(address, "ABCD2345", "Birou")));
         control.Dispatch("enable", true, "admin");
-        Assert.Equal(401, await Status(() => ShortPairClient.Enroll(address, "ABCD2345", "Birou")));
-        var code = control.Dispatch("pair", true, "admin").Code!;
-        var wrong = code[..7] + (code[7] == 'A' ? 'B' : 'A');
-        Assert.Equal(401, await Status(() => ShortPairClient.Enroll(address, wrong, "Birou")));
+        storage.State.Devices.Add(new(Guid.NewGuid().ToString("N"), "Birou", Access.Hash(credential), null));
+        return access.Connect(credential, "127.0.0.1");
     }
 
     [Fact]
-    public async Task ChatBothWays()
+    public void SessionControlInputAndRelease()
     {
-        var (pc, connection) = await Enrolled();
-        using var _ = connection;
-        await connection.SendChat(new(Guid.NewGuid(), "Salut"), default);
+        var token = Connected();
+        lock (access.Gate)
+        {
+            var session = access.Authenticate(token);
+            Assert.Equal(403, Assert.Throws<AccessException>(() => access.Input(session, new("move", 0.5, 0.5))).Status);
+            access.Control(session, true);
+            access.Input(session, new("down", 0.5, 0.5, 0));
+            Assert.Equal("down", Assert.Single(screen.Inputs).Kind);
+            Assert.Throws<ArgumentException>(() => access.Input(session, new("paste", Text: "")));
+            access.Disconnect(session);
+            Assert.True(screen.Releases > 0);
+            Assert.Equal(401, Assert.Throws<AccessException>(() => access.Authenticate(token)).Status);
+        }
+    }
+
+    [Fact]
+    public void ShortPairingRules()
+    {
+        Assert.Equal(503, Assert.Throws<AccessException>(() => access.StartShortPairing("Viewer", "127.0.0.1")).Status);
+        control.Dispatch("enable", true, "admin");
+        Assert.Equal(401, Assert.Throws<AccessException>(() => access.StartShortPairing("Viewer", "127.0.0.1")).Status);
+        control.Dispatch("pair", true, "admin");
+        Assert.Equal(400, Assert.Throws<AccessException>(() => access.StartShortPairing("", "127.0.0.1")).Status);
+        var challenge = access.StartShortPairing("Viewer", "127.0.0.1");
+        // The challenge is bound to the address it was asked from, and can be answered once.
+        Assert.Equal(401, Assert.Throws<AccessException>(() => access.FinishShortPairing(new(challenge.Id, "02", "00"), "127.0.0.2")).Status);
+        Assert.Equal(401, Assert.Throws<AccessException>(() => access.FinishShortPairing(new(challenge.Id, "02", "00"), "127.0.0.1")).Status);
+        for (var attempt = 4; attempt <= Access.ChatPageSize; attempt++) access.StartShortPairing("Viewer", "127.0.0.1");
+        Assert.Equal(429, Assert.Throws<AccessException>(() => access.StartShortPairing("Viewer", "127.0.0.1")).Status);
+    }
+
+    [Fact]
+    public void ChatBetweenViewerAndConsole()
+    {
+        var token = Connected();
+        RemoteSession session;
+        lock (access.Gate) session = access.Authenticate(token);
+        access.SendChat(session, new(Guid.NewGuid(), "Salut"));
         var thread = Assert.Single(access.LocalChat(new("list")).Threads!);
         var reply = access.LocalChat(new("send", thread.DeviceId, 0, null, new(Guid.NewGuid(), "Bună")));
-        var feed = await connection.Chat(0, reply.Store!, default);
-        Assert.Equal(["Salut", "Bună"], feed.Messages.Select(m => m.Text));
-        Assert.True(feed.Messages[1].FromHost);
+        Assert.Equal(["Salut", "Bună"], access.ReadChat(session, 0, reply.Store!).Messages.Select(m => m.Text));
+        Assert.Equal(400, Assert.Throws<AccessException>(() => access.SendChat(session, new(Guid.NewGuid(), ""))).Status);
     }
 
     [Fact]
-    public async Task RevokeEndsSessionsAndLicenceGatesEverything()
+    public void RevokeAndLicenceThroughTheConsole()
     {
-        var (_, connection) = await Enrolled();
-        using var _ = connection;
+        var token = Connected();
         var viewer = Assert.Single(control.Dispatch("status", false, "user").State!.Viewers!);
         control.Dispatch("revoke-device:" + viewer.Id, false, "user");
-        Assert.Equal(401, await Status(() => connection.Heartbeat(false)));
-        Assert.Equal(401, await Status(() => connection.Connect()));
+        lock (access.Gate) Assert.Equal(401, Assert.Throws<AccessException>(() => access.Authenticate(token)).Status);
+        Assert.Equal(404, Assert.Throws<AccessException>(() => control.Dispatch("revoke-device:" + viewer.Id, false, "user")).Status);
         TestLicense.Revoke();
-        Assert.Equal(402, await Status(() => connection.Connect()));
-        Assert.Equal(402, (await Assert.ThrowsAsync<AccessException>(() => Task.Run(() => control.Dispatch("enable", true, "admin")))).Status);
+        Assert.Equal(402, Assert.Throws<AccessException>(() => control.Dispatch("enable", true, "admin")).Status);
+        Assert.False(control.Dispatch("status", false, "user").State!.Enabled);
     }
 
     [Fact]
