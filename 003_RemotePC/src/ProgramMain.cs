@@ -49,6 +49,10 @@ internal static class Program
                 ApplicationConfiguration.Initialize();
                 ViewerUpdateInstaller.Watch(args[1]);
                 break;
+            // The desktop and audio workers SessionDesktop starts in the console session.
+            case "--desktop-worker" when args.Length == 2:
+                Environment.ExitCode = DesktopWorker.Run(args);
+                break;
             case "--viewer-update-result" when args.Length == 2:
                 Viewer(args[1]);
                 break;

@@ -19,7 +19,7 @@ internal static partial class ServiceRuntime
         var audit = new AuditLog(directory);
         HostLicenseRuntime.Initialize(directory);
         var storage = new Storage(directory);
-        IDesktop desktop = null!, video = null!; Func<IRemoteAudio>? audio = null; // LEAD: SessionDesktop.Create() once written
+        var (desktop, video, audio) = SessionDesktop.Create();
         using var access = new Access(storage, audit, desktop, null, audio, video);
         access.RestoreAfterLogin();
         var updates = HostUpdates.Create();
