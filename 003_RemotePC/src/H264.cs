@@ -14,12 +14,9 @@ internal static class VideoRuntime
         lock (gate)
         {
             if (ready) return;
+            // Only the folder is set here: the libraries bind at their first call, so a Viewer
+            // without them still starts and keeps JPEG when a decoder cannot be made.
             ffmpeg.RootPath = AppContext.BaseDirectory;
-            // The first call binds avcodec, so a missing or mismatched library fails here and not
-            // in the middle of a stream; a later call tries again.
-            try { _ = ffmpeg.avcodec_version(); }
-            catch (Exception exception) when (exception is DllNotFoundException or NotSupportedException or EntryPointNotFoundException)
-            { throw new InvalidOperationException(L.T("Componentele video FFmpeg lipsesc din dosarul programului."), exception); }
             ready = true;
         }
     }
