@@ -14,6 +14,7 @@ internal sealed class DurableTransaction(string root, Action<string> createDirec
  static string Backup(Record r)=>r.Destination+".setup-backup-"+r.Id;
  static string Removed(Record r)=>r.Destination+".setup-removed-"+r.Id;
  string Folder(Record r)=>Path.Combine(root,r.Id);
+ string Snapshot(Record r)=>Path.Combine(Folder(r),"configuration.json");
  void Save(Record r){DurableJson.Write(Path.Combine(Folder(r),"state.json"),r);checkpoint?.Invoke("saved:"+r.Phase);}
  Record Begin(string action,string destination,string previous,IRecoverableConfiguration configuration)
  { destination=Path.GetFullPath(destination);previous=Path.GetFullPath(previous);validateDestination(destination);validateDestination(previous);if(!Path.GetDirectoryName(destination)!.Equals(Path.GetDirectoryName(previous),StringComparison.OrdinalIgnoreCase))throw new IOException("Migration requires siblings.");
@@ -33,13 +34,15 @@ foreach (string p in new[] { Candidate(r), Backup(r), Removed(r), Candidate(r) +
 yield return r;
 }}
 internal int Recover(IRecoverableConfiguration configuration)
-{var all=Pending().ToArray();if(all.Length>1)throw new IOException("Ambiguous concurrent transactions; no recovery performed.");foreach(Record r in all){using var destinationLease=new DirectoryLease(Path.GetDirectoryName(r.Destination)!,true);using var transactionLease=new DirectoryLease(Folder(r),true);if(r.Action=="Uninstall"&&r.Phase=="Committed")Cleanup(r);else Rollback(r,configuration);}return all.Length;}
+{var all=Pending().ToArray();if(all.Length>1)throw new IOException("Ambiguous concurrent transactions; no recovery performed.");foreach(Record r in all){using var destinationLease=new DirectoryLease(Path.GetDirectoryName(r.Destination)!,true);using var transactionLease=new DirectoryLease(Folder(r),true);if(r.Action=="Uninstall"&&r.Phase=="Committed"){(configuration as IHostLifecycle)?.FinishUninstall(Snapshot(r));Cleanup(r);}else Rollback(r,configuration);}return all.Length;}
 internal string Install(VerifiedPayload payload,string destination,string? previous,string language,IRecoverableConfiguration configuration)
 {var r=Begin("Install",destination,previous??destination,configuration);using var lease=new DirectoryLease(Folder(r),true);
 try
 {
 createDirectory(Candidate(r));
 payload.CopyTo(Candidate(r));checkpoint?.Invoke("copied");
+// The Host stops its service and waits for its processes before any directory moves.
+(configuration as IHostLifecycle)?.Quiesce();
 // The candidate's identity is journaled before the old tree moves, so rollback can tell the
 // directory it created from any other directory later found at the destination.
 r=r with {Phase="OldMoveIntent",NewIdentity=SafeFiles.DirectoryIdentity(Candidate(r))};Save(r);if(r.HadOld)DurableJson.MoveDirectory(r.Previous,Backup(r));checkpoint?.Invoke("moved:old");
@@ -57,11 +60,14 @@ internal void Uninstall(string destination,IRecoverableConfiguration configurati
 {var r=Begin("Uninstall",destination,destination,configuration);using var lease=new DirectoryLease(Folder(r),true);
 try
 {
+(configuration as IHostLifecycle)?.Quiesce();
 r=r with {Phase="OldMoveIntent"};Save(r);if(r.HadOld)DurableJson.MoveDirectory(r.Destination,Removed(r));checkpoint?.Invoke("moved:removed");
 r=r with {Phase="ConfigIntent"};Save(r);configuration.Remove(r.Destination);checkpoint?.Invoke("configuration:removed");
 r=r with {Phase="Committed"};Save(r);
 }
 catch{var old=DurableJson.Read<Record>(Path.Combine(Folder(r),"state.json"));if(old.Phase!="Committed")Rollback(old,configuration);throw;}
+// A deleted Host service is never recreated, so it is removed only once the uninstall is committed.
+(configuration as IHostLifecycle)?.FinishUninstall(Snapshot(r));
 Cleanup(r);
 }
 void Rollback(Record r,IRecoverableConfiguration configuration)
@@ -69,25 +75,17 @@ void Rollback(Record r,IRecoverableConfiguration configuration)
  // The original directory's identity is checked before anything else, so a mismatch stops recovery
  // with the configuration snapshot not yet restored and every directory left where it is.
  foreach(var p in new[]{r.Destination,r.Previous,Candidate(r),Backup(r),Removed(r)})SafeFiles.NoLinks(p);if(r.HadOld){string source=r.Action=="Install"?Backup(r):Removed(r);string existing=Directory.Exists(source)?source:r.Previous;if(!Directory.Exists(existing)||SafeFiles.DirectoryIdentity(existing)!=r.OldIdentity)throw new IOException("Original directory identity missing or changed; recovery stopped without restoring configuration.");}
+ (configuration as IHostLifecycle)?.BeforeRollback(Snapshot(r));
  configuration.RestoreSnapshot(Path.Combine(Folder(r),"configuration.json"));checkpoint?.Invoke("rollback:configuration");
  // If the destination reappeared after the uninstall move, both trees are kept rather than picking
  // one.
  if(r.Action=="Uninstall"){if(Directory.Exists(Removed(r))){if(Directory.Exists(r.Destination))throw new IOException("Ambiguous uninstall rollback; all evidence retained.");DurableJson.MoveDirectory(Removed(r),r.Destination);}}
  else if(Directory.Exists(Backup(r))){if(Directory.Exists(r.Destination)){if(SafeFiles.DirectoryIdentity(r.Destination)!=r.NewIdentity)throw new IOException("Unexpected replacement directory; recovery stopped.");DurableJson.MoveDirectory(r.Destination,Candidate(r)+".failed");}checkpoint?.Invoke("rollback:new-moved");if(Directory.Exists(r.Previous))throw new IOException("Ambiguous old destination; backup retained.");DurableJson.MoveDirectory(Backup(r),r.Previous);}
  else if(!r.HadOld&&Directory.Exists(r.Destination)){if(SafeFiles.DirectoryIdentity(r.Destination)!=r.NewIdentity)throw new IOException("Unexpected fresh-install destination.");if(Directory.Exists(Candidate(r)))throw new IOException("Ambiguous fresh-install destination.");DurableJson.MoveDirectory(r.Destination,Candidate(r)+".failed");}
+ (configuration as IHostLifecycle)?.AfterRollback(Snapshot(r));
  checkpoint?.Invoke("rollback:files");Save(r with {Phase="RolledBack"});
 }
 void Cleanup(Record r)
 {string p=Removed(r);SafeFiles.NoLinks(p);if(Directory.Exists(p)){if(SafeFiles.DirectoryIdentity(p)!=r.OldIdentity)throw new IOException("Uninstall cleanup directory identity changed.");foreach(string f in Directory.GetFiles(p,"*",SearchOption.AllDirectories)){File.Delete(f);checkpoint?.Invoke("cleanup:file");}Directory.Delete(p,true);}Save(r with {Phase="CleanupComplete"});
 }
-}
-internal static class EnginePublisher{
- internal const string ProfileEku="1.3.6.1.4.1.311.97.130898388.113277983.394462401.127839580";
- internal const string SubjectDer="307F310B300906035504061302524F3112301006035504081309427563686172657374311230100603550407130942756375726573746931233021060355040A131A436F6E73616E6472656920536572766963657320532E522E4C2E312330210603550403131A436F6E73616E6472656920536572766963657320532E522E4C2E";
- /// <summary>
- /// The subject is compared byte for byte as DER, not as a formatted name. Exactly one EKU
- /// extension is allowed, and it must list the profile OID once together with both other required
- /// usages.
- /// </summary>
- internal static void Require(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate){if(Convert.ToHexString(certificate.SubjectName.RawData)!=SubjectDer)throw new InvalidDataException("Engine publisher identity differs from Garvavex Services S.R.L.");var eku=certificate.Extensions.OfType<System.Security.Cryptography.X509Certificates.X509EnhancedKeyUsageExtension>().ToArray();if(eku.Length!=1)throw new InvalidDataException("Unambiguous engine EKU required.");string[] o=eku[0].EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>().Select(o=>o.Value!).ToArray();if(o.Count(o=>o==ProfileEku)!=1||!o.Contains("1.3.6.1.5.5.7.3.3")||!o.Contains("1.3.6.1.4.1.311.97.1.0"))throw new InvalidDataException("Engine must use the approved PublicTrust code-signing profile.");}
 }

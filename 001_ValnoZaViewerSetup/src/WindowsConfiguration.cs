@@ -7,9 +7,14 @@ namespace ValnoZa.Viewer.Setup;
 /// Records the Viewer's registry values and the shortcuts it rewrites, so a failed install can be
 /// undone in process or from a snapshot file.
 /// </summary>
-internal sealed class WindowsConfiguration : IRecoverableConfiguration
+internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposable
 {
+#if HOST_SETUP
+    // The Host setup builds this file too; its registration and language live under the Host key.
+    internal const string ViewerKey = @"SOFTWARE\ValnoZa\Host";
+#else
     internal const string ViewerKey = @"SOFTWARE\ValnoZa\Viewer";
+#endif
     /// <summary>
     /// The 64-bit view is opened explicitly so the same key is read and written whatever the
     /// process bitness.
@@ -34,6 +39,14 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration
         {
             using var key = machine.OpenSubKey(@"SOFTWARE\ValnoZa\Host");
             return key?.GetValue("InstallDirectory") as string ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ValnoZa Host");
+        }
+    }
+    internal string ViewerDirectory
+    {
+        get
+        {
+            using var key = machine.OpenSubKey(@"SOFTWARE\ValnoZa\Viewer");
+            return key?.GetValue("InstallDirectory") as string ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ValnoZa Viewer");
         }
     }
     public void Apply(string destination, string? previous, string selectedLanguage)

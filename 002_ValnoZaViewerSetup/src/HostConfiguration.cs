@@ -3,7 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 
 namespace ValnoZa.Viewer.Setup;
-internal sealed class HostConfiguration(string previous, string destination) : IRecoverableConfiguration, IHostLifecycle {
+internal sealed class HostConfiguration(string previous, string destination) : IRecoverableConfiguration, IHostLifecycle, IDisposable {
  private readonly WindowsConfiguration shell=new();
  internal string Registered=>shell.Registered;
  internal string ViewerDirectory=>shell.ViewerDirectory;

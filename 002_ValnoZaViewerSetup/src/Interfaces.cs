@@ -4,7 +4,6 @@ internal interface IAuthenticode { void Verify(string path, IReadOnlyCollection<
 /// Rollback undoes the last Apply or Remove and may be called after either throws.
 /// </summary>
 internal interface IConfiguration { void Apply(string destination, string? previous, string language); void Remove(string destination); void Rollback(); }
-internal interface IHostLifecycle { void Quiesce(); void BeforeRollback(string snapshot); void AfterRollback(string snapshot); void FinishUninstall(string snapshot); }
 /// <summary>
 /// Snapshots are saved and restored by path.
 /// </summary>

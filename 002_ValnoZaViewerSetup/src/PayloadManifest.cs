@@ -4,10 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace ValnoZa.Viewer.Setup;
 
-sealed record Entry(string Path, long Bytes, string SHA256);
-
-sealed record PayloadManifest(string Product, string Version, Entry[] Files);
-
 sealed record ReleasePolicy(string Product, string Version, string ManifestSHA256, string[] PublisherCertificateSHA256, string[] SignedPayloadFiles)
 {
     internal void Validate()
