@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace RemotePC.Tests;
@@ -10,29 +13,39 @@ namespace RemotePC.Tests;
 /// Host updates behind the key gate: packages signed in the test with a P-256 key of its own, whose
 /// public PEM is handed to HostUpdates / UpdatePackage as the test key. The release trust key is
 /// never involved. The installer's swap and rollback need the service and SYSTEM, so they are not run here.
-/// Under Wine 8 .NET can neither create nor import an ECDSA P-256 key (ncrypt answers NTE_NOT_SUPPORTED),
-/// so the tests that sign or verify run only on Windows; the upload protocol and the batch run everywhere.
+/// The test key is made with BouncyCastle, as UpdatePackage verifies with it: Wine's CNG has no ECDSA keys.
 /// </summary>
 public sealed class UpdateTests : IDisposable
 {
     readonly string directory = Directory.CreateTempSubdirectory("valnoza-update-").FullName;
-    ECDsa? signer;
-    ECDsa key => signer ??= NewKey();
-    string Pem => key.ExportSubjectPublicKeyInfoPem();
+    readonly TestKey key = new();
+    string Pem => key.Pem;
 
-    static ECDsa NewKey() => ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    sealed class TestKey
+    {
+        readonly AsymmetricCipherKeyPair pair = Generate();
+        static AsymmetricCipherKeyPair Generate()
+        {
+            var generator = GeneratorUtilities.GetKeyPairGenerator("EC");
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 256));
+            return generator.GenerateKeyPair();
+        }
+        internal string Pem { get { using var text = new StringWriter(); using (var pem = new PemWriter(text)) pem.WriteObject(pair.Public); return text.ToString(); } }
+        internal byte[] Sign(byte[] data)
+        {
+            var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+            signer.Init(true, pair.Private); signer.BlockUpdate(data, 0, data.Length);
+            return signer.GenerateSignature();
+        }
+    }
 
-    // Skipped through the attribute, not Assert.Skip: under Wine a skip thrown beside other tests leaves the runner hanging.
-    const string NoEcdsa = "Wine: ECDSA P-256 keys cannot be created or imported through CNG (NTE_NOT_SUPPORTED).";
-    public static bool UnderWine => TestHost.UnderWine;
+    public void Dispose() { try { Directory.Delete(directory, true); } catch { } }
 
-    public void Dispose() { signer?.Dispose(); try { Directory.Delete(directory, true); } catch { } }
-
-    static byte[] Package(ECDsa signer, string version, Action<ZipArchive>? extra = null, byte[]? tamper = null)
+    static byte[] Package(TestKey signer, string version, Action<ZipArchive>? extra = null, byte[]? tamper = null)
     {
         var files = new Dictionary<string, byte[]> { ["ValnoZa.exe"] = Encoding.ASCII.GetBytes("exe " + version), ["lib/a.dll"] = new byte[3000] };
         var manifest = JsonSerializer.SerializeToUtf8Bytes(new UpdateManifest(version, files.ToDictionary(f => f.Key, f => Convert.ToHexString(SHA256.HashData(f.Value)))));
-        var signature = Convert.ToBase64String(signer.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+        var signature = Convert.ToBase64String(signer.Sign(manifest));
         if (tamper is not null) files["ValnoZa.exe"] = tamper;
         using var memory = new MemoryStream();
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
@@ -63,7 +76,7 @@ public sealed class UpdateTests : IDisposable
         throw new TimeoutException("verification did not end");
     }
 
-    [Fact(Skip = NoEcdsa, SkipWhen = nameof(UnderWine))]
+    [Fact]
     public async Task Host_package_signed_by_the_test_key_becomes_ready_and_install_launches_the_job()
     {
         var launched = new List<string>();
@@ -96,11 +109,11 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(409, (await Assert.ThrowsAsync<AccessException>(() => updates.Chunk(begun.Id, 5, new byte[5]))).Status);
     }
 
-    [Fact(Skip = NoEcdsa, SkipWhen = nameof(UnderWine))]
+    [Fact]
     public async Task Host_fails_foreign_or_tampered_packages_and_old_versions_with_the_codes_messages()
     {
         var updates = Updates();
-        using var other = NewKey();
+        var other = new TestKey();
         var foreign = await Upload(updates, Package(other, "1.1.0"));
         Assert.Equal(("failed", L.T("Verificarea a eșuat: ") + L.T("Semnătura pachetului este invalidă.")), (foreign.Phase, foreign.Message));
 
@@ -112,7 +125,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(409, Assert.Throws<AccessException>(() => updates.Commit(old.Id)).Status);
     }
 
-    [Fact(Skip = NoEcdsa, SkipWhen = nameof(UnderWine))]
+    [Fact]
     public void Package_refuses_an_unlisted_entry_and_an_extracted_folder_with_an_extra_file()
     {
         var zip = Path.Combine(directory, "p.zip");
