@@ -109,6 +109,33 @@ public sealed class HostTests : IAsyncLifetime
         }
     }
 
+    /// <summary>The viewer's side of the SRP exchange, as ShortPairClient.Enroll computes it.</summary>
+    ShortPairProof Prove(ShortPairChallenge challenge, string code, out Org.BouncyCastle.Crypto.Agreement.Srp.Srp6Client client)
+    {
+        client = new();
+        client.Init(ShortPairProtocol.Group, new Org.BouncyCastle.Crypto.Digests.Sha256Digest(), new Org.BouncyCastle.Security.SecureRandom());
+        var a = client.GenerateClientCredentials(Convert.FromHexString(challenge.Salt),
+            ShortPairProtocol.Identity(storage.Certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256), challenge.Id, "Viewer"), System.Text.Encoding.UTF8.GetBytes(code));
+        client.CalculateSecret(ShortPairProtocol.PublicValue(challenge.B));
+        return new(challenge.Id, ShortPairProtocol.Hex(a), ShortPairProtocol.Hex(client.CalculateClientEvidenceMessage()));
+    }
+
+    [Fact]
+    public void ShortPairingEnrolsWithTheCodeOnly()
+    {
+        control.Dispatch("enable", true, "admin");
+        var code = control.Dispatch("pair", true, "admin").Code!;
+        var wrong = code[..7] + (code[7] == 'A' ? 'B' : 'A');
+        Assert.Equal(401, Assert.Throws<AccessException>(() => access.FinishShortPairing(Prove(access.StartShortPairing("Viewer", "127.0.0.1"), wrong, out _), "127.0.0.1")).Status);
+        Assert.Empty(storage.State.Devices);
+        var result = access.FinishShortPairing(Prove(access.StartShortPairing("Viewer", "127.0.0.1"), code, out var client), "127.0.0.1");
+        Assert.True(client.VerifyServerEvidenceMessage(ShortPairProtocol.ParseHex(result.Proof, 32)));
+        Assert.Equal("Viewer", Assert.Single(storage.State.Devices).Name);
+        Assert.NotEmpty(access.Connect(result.Credential, "127.0.0.1"));
+        // The code is used up by the enrolment.
+        Assert.Equal(401, Assert.Throws<AccessException>(() => access.StartShortPairing("Viewer", "127.0.0.1")).Status);
+    }
+
     [Fact]
     public void ShortPairingRules()
     {
