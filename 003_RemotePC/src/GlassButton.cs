@@ -88,7 +88,7 @@ internal sealed class GlassButton : Button
         base.OnEnabledChanged(e);
     }
 
-    private static GraphicsPath Rounded(RectangleF bounds, float radius)
+    internal static GraphicsPath Rounded(RectangleF bounds, float radius)
     {
         var path = new GraphicsPath();
         // The corner diameter is capped at the shorter side so the four arcs always fit. For

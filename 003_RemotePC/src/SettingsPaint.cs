@@ -8,21 +8,7 @@ internal static class SettingsPaint
     internal static Color Ink => Color.FromArgb(31, 49, 74);
     internal static Color Muted => Color.FromArgb(92, 106, 126);
 
-    /// <summary>
-    /// The corner diameter is capped at the shorter side so the four arcs always fit, as in
-    /// GlassButton.
-    /// </summary>
-    internal static GraphicsPath Round(RectangleF bounds, float radius)
-    {
-        var path = new GraphicsPath();
-        var diameter = Math.Max(1, Math.Min(radius * 2, Math.Min(bounds.Width, bounds.Height)));
-        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
-    }
+    internal static GraphicsPath Round(RectangleF bounds, float radius) => GlassButton.Rounded(bounds, radius);
 
     /// <summary>
     /// Draws the rounded face of a settings row: white when idle, blue-tinted when hovered or
