@@ -53,7 +53,7 @@ internal sealed class ClientWindow : Form
         Command(lists.DropDownItems, L.T("Importă lista de PC-uri…"), ImportList);
         Command(lists.DropDownItems, L.T("Înrolează PC-urile importate…"), EnrollImported);
         Command(menu.Items, L.T("Actualizare gazde selectate…"), () => {
-            using var window = new BatchHostUpdateWindow(profiles.Computers, pc => threads.GetValueOrDefault(pc.Id)?.UpdateConnection!, organization);
+            using var window = new BatchHostUpdateWindow(profiles.Computers, pc => OpenWindow(pc)?.UpdateConnection!, organization);
             window.ShowDialog(this);
         });
         Command(menu.Items, L.T("Actualizează ValnoZa Viewer…"), UpdateViewer);
@@ -251,7 +251,7 @@ internal sealed class ClientWindow : Form
     void Connect(SavedPc pc)
     {
         if (!pc.IsEnrolled) { EnrollPending(pc); return; }
-        if (threads.TryGetValue(pc.Id, out var open) && !open.IsClosing) { open.Activate(); return; }
+        if (OpenWindow(pc) is { } open) { open.Activate(); return; }
         string id = pc.Id;
         var thread = new ViewerWindowThread(() => new RemoteViewWindow(pc,
             value => Save(id, p => p with { AudioSource = value }), value => Save(id, p => p with { Quality = value }),
@@ -263,6 +263,13 @@ internal sealed class ClientWindow : Form
         thread.Start();
         Ended(id, thread);
     }
+
+    /// <summary>
+    /// The open window of this PC or of another entry of the same enrolment (an alternative address):
+    /// the host keeps one session per device, so a second connection would end the first.
+    /// </summary>
+    ViewerWindowThread? OpenWindow(SavedPc pc) => threads.Where(t => !t.Value.IsClosing &&
+        (t.Key == pc.Id || profiles.Computers.FirstOrDefault(p => p.Id == t.Key)?.SharesEnrollment(pc) == true)).Select(t => t.Value).FirstOrDefault();
 
     /// <summary>
     /// Runs on the camera thread; Invoke carries a failed save back as an exception, so the camera

@@ -92,7 +92,7 @@ internal sealed class FileExchangeStore(string folder, RemoteFolder[]? locations
             transfers.Add(id, new(owner, name, target, current, download, download.Length, false));
             return new(id, name, download.Length);
         }
-        if (command.Id is null || !transfers.TryGetValue(command.Id, out Transfer? active) || active.Owner != owner) throw new AccessException(404, L.T("Transferul nu mai este disponibil pentru această conexiune."));
+        if (command.Id is null || !transfers.TryGetValue(command.Id, out Transfer? active) || active.Owner != owner) throw new AccessException(410, L.T("Transferul nu mai este disponibil pentru această conexiune."));
         active.LastUse = DateTime.UtcNow;
         if (command.Operation == "cancel") { Cancel(command.Id); return new(); }
         if (command.Operation == "write" && active.Upload)

@@ -22,24 +22,9 @@ internal static class VideoRuntime
     }
 }
 
-/// <summary>
-/// H.264 through the Windows Media Foundation encoder. Media Foundation is not wired into this
-/// build, so construction refuses and callers use another encoder or JPEG.
-/// </summary>
-internal sealed class WindowsH264Encoder : IDisposable
+/// <summary>H.264 stream checks.</summary>
+internal static class WindowsH264Encoder
 {
-    internal Size Dimensions { get; }
-
-    internal WindowsH264Encoder(Size dimensions, long bitrate)
-    {
-        Dimensions = dimensions;
-        throw new NotSupportedException(L.T("Encoderul H.264 Media Foundation nu este disponibil."));
-    }
-
-    internal byte[] Encode(Bitmap bitmap, bool keyFrame) => throw new NotSupportedException(L.T("Encoderul H.264 Media Foundation nu este disponibil."));
-
-    public void Dispose() { }
-
     /// <summary>
     /// Whether an Annex-B stream holds a NAL unit of the given type (5 IDR, 7 SPS, 8 PPS). A start
     /// code is 00 00 01 (the four-byte form ends the same way); the type is the low five bits of

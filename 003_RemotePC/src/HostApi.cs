@@ -39,6 +39,7 @@ internal static class HostApi
                 context.Response.StatusCode = exception switch
                 {
                     AccessException denied => denied.Status,
+                    DesktopTransitionException => 425,
                     ArgumentException or InvalidDataException or JsonException or BadHttpRequestException => 400,
                     UnauthorizedAccessException => 403,
                     InvalidOperationException or IOException => 409,
@@ -77,13 +78,7 @@ internal static class HostApi
         api.MapGet("audio", (HttpContext context) => Locked(context, access.ReadAudio));
         api.MapGet("chat", (HttpContext context, long? after, string? store) => access.ReadChat(Locked(context, session => session), after ?? 0, store ?? ""));
         api.MapPost("chat", (HttpContext context, ChatSend message) => { access.SendChat(Locked(context, session => session), message); return Results.Ok(); });
-        api.MapPost("files", (HttpContext context, FileCommand command) =>
-        {
-            RemoteSession session;
-            lock (access.Gate) { session = access.RequireFileAccess(Token(context)); access.AuditFile(session, command.Operation); }
-            // The store keeps its transfers in a plain dictionary, so calls are taken one at a time.
-            lock (files) return files.Execute(session.Hash, command);
-        });
+        api.MapPost("files", (HttpContext context, FileCommand command) => Files(access, files, Token(context), command));
         api.MapPost("disconnect", (HttpContext context) => Done(context, access.Disconnect));
 
         UpdateAuthorization Authorization(HttpContext context) => new(access, Token(context), context.RequestAborted);
@@ -101,6 +96,15 @@ internal static class HostApi
         api.MapPost("update/{id}/install", (HttpContext context, string id) => { Done(context, session => access.RequireUpdate(session, "install")); updates.Commit(id); return Results.Ok(); });
         api.MapPost("update/{id}/cancel", async (HttpContext context, string id) => { await updates.Cancel(id, Authorization(context)); return Results.Ok(); });
         return app;
+    }
+
+    /// <summary>The files route: the session must hold control, the operation is audited, then the store runs it.</summary>
+    internal static FileReply Files(Access access, FileExchangeStore files, string token, FileCommand command)
+    {
+        RemoteSession session;
+        lock (access.Gate) { session = access.RequireFileAccess(token); access.AuditFile(session, command.Operation); }
+        // The store keeps its transfers in a plain dictionary, so calls are taken one at a time.
+        lock (files) return files.Execute(session.Hash, command);
     }
 
     internal sealed record ShortPairStart(string? Client);

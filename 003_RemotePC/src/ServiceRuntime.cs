@@ -21,7 +21,7 @@ internal static partial class ServiceRuntime
         var storage = new Storage(directory);
         var (desktop, video, audio) = SessionDesktop.Create();
         using var access = new Access(storage, audit, desktop, null, audio, video);
-        access.RestoreAfterLogin();
+        RestoreAccess(storage, access);
         var updates = HostUpdates.Create();
         var transfer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "ValnoZa");
         using var files = new FileExchangeStore(transfer, [new(L.T("Transfer ValnoZa"), transfer),
@@ -34,5 +34,16 @@ internal static partial class ServiceRuntime
         app.Lifetime.ApplicationStarted.Register(UpdateInstaller.WriteHealth);
         try { app.Run(); }
         finally { stop.Cancel(); try { pipes.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { } }
+    }
+
+    /// <summary>
+    /// The service starts with Windows, so the console's "including after restart" choice applies at
+    /// every start. Without a valid licence access stays off and the console shows the licence message.
+    /// </summary>
+    internal static void RestoreAccess(Storage storage, Access access)
+    {
+        storage.State.StartWithWindows = true;
+        try { access.RestoreAfterLogin(); }
+        catch (AccessException) { }
     }
 }

@@ -16,7 +16,7 @@ sealed class ViewerUpdateWindow : Form
     string? archiveHash, version, id;
     bool busy;
     internal string? PreparedJob { get; private set; }
-    readonly Label status = new() { Dock = DockStyle.Top, Padding = new Padding(20), AutoEllipsis = true };
+    readonly Label status = new() { Dock = DockStyle.Fill, Padding = new Padding(20), AutoEllipsis = true };
     readonly ProgressBar progress = new() { Dock = DockStyle.Bottom, Height = 22, Style = ProgressBarStyle.Marquee, Visible = false };
     readonly Button select = new GlassButton { Name = "SelectViewerPackage", Text = L.T("Alege pachetul ZIP…"), AutoSize = true, Padding = new Padding(8) };
     readonly Button install = new GlassButton { Name = "InstallViewerPackage", Text = L.T("Instalează și redeschide Viewerul"), AutoSize = true, Padding = new Padding(8), Enabled = false };

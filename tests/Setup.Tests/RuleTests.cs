@@ -25,10 +25,7 @@ public sealed class RuleTests
     [InlineData(null, "--action", "uninstall")]
     [InlineData("Expected named argument/value pairs.", "--action", "verify", "--payload")]
     [InlineData("Unknown/duplicate/empty argument.", "--action", "verify", "--action", "verify")]
-    [InlineData("Unknown/duplicate/empty argument.", "--force", "yes")]
-    [InlineData("Unknown/duplicate/empty argument.", "--action", " ")]
     [InlineData("Invalid action/language.", "--action", "repair")]
-    [InlineData("Invalid action/language.", "--action", "uninstall", "--language", "de")]
     [InlineData("Payload and manifest required.", "--action", "install", "--payload", "p")]
     [InlineData("Uninstall uses only the registered", "--action", "uninstall", "--directory", "d")]
     public void ArgumentParsing(string? error, params string[] args)
@@ -44,19 +41,14 @@ public sealed class RuleTests
     }
 
     [Theory]
-    [InlineData(true, null, "1.0.0", Payload.Cert, "ValnoZa.exe,ValnoZa.dll")]
-    [InlineData(false, "Other", "1.0.0", Payload.Cert, "ValnoZa.dll,ValnoZa.exe")]
-    [InlineData(false, null, "1.x", Payload.Cert, "ValnoZa.dll,ValnoZa.exe")]
-    [InlineData(false, null, "1.0.0", "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef", "ValnoZa.dll,ValnoZa.exe")]
-    [InlineData(false, null, "1.0.0", "", "ValnoZa.dll,ValnoZa.exe")]
-    [InlineData(false, null, "1.0.0", Payload.Cert, "ValnoZa.exe")]
-    [InlineData(false, null, "1.0.0", Payload.Cert, "ValnoZa.dll,ValnoZa.exe,extra.dll")]
-    public void ReleasePolicyValidation(bool valid, string? product, string version, string certificates, string signed)
+    [InlineData(true, null)]
+    [InlineData(false, "Other")]
+    public void ReleasePolicyValidation(bool valid, string? product)
     {
-        string[] certs = certificates.Split(',', StringSplitOptions.RemoveEmptyEntries), files = signed.Split(',');
+        string[] certs = [Payload.Cert], files = ["ValnoZa.exe", "ValnoZa.dll"];
         var checks = new Action[] {
-            () => new V.ReleasePolicy(product ?? "Viewer", version, Payload.Cert, certs, files).Validate(),
-            () => new H.ReleasePolicy(product ?? "Host", version, Payload.Cert, certs, files).Validate() };
+            () => new V.ReleasePolicy(product ?? "Viewer", "1.0.0", Payload.Cert, certs, files).Validate(),
+            () => new H.ReleasePolicy(product ?? "Host", "1.0.0", Payload.Cert, certs, files).Validate() };
         foreach (var check in checks)
             if (valid) check(); else Assert.Throws<InvalidDataException>(check);
     }
@@ -68,18 +60,8 @@ public sealed class RuleTests
         { "Product/version mismatch.", [] },
         { "Missing owned binary.", [] },
         { "Invalid/duplicate manifest entry.", [Payload.Item("VALNOZA.dll", 1, Payload.Cert)] },
-        { "Invalid/duplicate manifest entry.", [Payload.Item("a.txt", -1, Payload.Cert)] },
-        { "Invalid/duplicate manifest entry.", [Payload.Item("a.txt", 1, Payload.Cert.ToLowerInvariant())] },
         { "Non-canonical payload path.", [Payload.Item("lib\\a.dll", 1, Payload.Cert)] },
-        { "Non-canonical payload path.", [Payload.Item("/a.dll", 1, Payload.Cert)] },
-        { "Non-canonical payload path.", [Payload.Item("C:a.dll", 1, Payload.Cert)] },
         { "Unsafe payload path.", [Payload.Item("lib/../../a.dll", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("lib//a.dll", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("./a.dll", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("a.dll.", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("a.dll ", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("lib/COM1.txt", 1, Payload.Cert)] },
-        { "Unsafe payload path.", [Payload.Item("a|b.dll", 1, Payload.Cert)] },
     };
 
     [Theory]

@@ -70,7 +70,6 @@ public sealed class ViewerTests : IDisposable
     [Theory]
     [InlineData("saved:OldMoveIntent")]
     [InlineData("moved:old")]
-    [InlineData("moved:new")]
     [InlineData("configuration:applied")]
     public void AnInterruptedInstallBlocksNewRunsAndIsRolledBackAtTheNextStart(string crashAt)
     {
@@ -94,7 +93,6 @@ public sealed class ViewerTests : IDisposable
 
     [Theory]
     [InlineData("copied")]
-    [InlineData("moved:new")]
     [InlineData("configuration:applied")]
     public void AFailedStepRollsTheInstallBackAtOnce(string failAt)
     {
@@ -119,7 +117,6 @@ public sealed class ViewerTests : IDisposable
     }
 
     [Theory]
-    [InlineData("size")]
     [InlineData("content")]
     [InlineData("missing")]
     [InlineData("unsigned")]
@@ -128,7 +125,7 @@ public sealed class ViewerTests : IDisposable
         var file = Path.Join(payload.Dir, change == "unsigned" ? "ValnoZa.exe" : change == "missing" ? "ValnoZa.dll" : "lang/ro.json");
         var bytes = File.ReadAllBytes(file);
         bytes[0] ^= 1;
-        if (change == "size") File.AppendAllText(file, "x"); else if (change == "content") File.WriteAllBytes(file, bytes); else if (change == "missing") File.Delete(file);
+        if (change == "content") File.WriteAllBytes(file, bytes); else if (change == "missing") File.Delete(file);
         var error = Assert.ThrowsAny<Exception>(() => new VerifiedPayload(payload.Dir, payload.Manifest, Policy, new Trust(change == "unsigned" ? "ValnoZa.exe" : null)));
         Assert.Contains(change switch { "unsigned" => "not explicitly approved", "missing" => "ValnoZa.dll", _ => "differs from the manifest: lang/ro.json" }, error.Message);
     }

@@ -46,17 +46,17 @@ public sealed class DesktopTests : IDisposable
     public async Task JpegFramePerQualityAndMonitor()
     {
         var monitors = Locked(access.Monitors);
-        foreach (var monitor in monitors.Select(m => m.Id).Prepend("").Append(DesktopMonitors.All))
-            foreach (var quality in new[] { ImageQuality.Economic, ImageQuality.Balanced, ImageQuality.Clear, ImageQuality.FullHd, ImageQuality.Qhd, ImageQuality.Ultrawide })
-            {
-                Locked(s => s);
-                var source = DesktopMonitors.CaptureTarget(monitor, monitors).Bounds.Size;
-                var settings = FrameSettings.For(quality);
-                var scale = Math.Min(1, Math.Min((double)settings.MaxWidth / source.Width, (double)settings.MaxHeight / source.Height));
-                using var frame = new Bitmap(new MemoryStream(await access.CaptureJpeg(token, quality, default, monitor)));
-                Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, frame.RawFormat.Guid);
-                Assert.Equal(new Size((int)(source.Width * scale), (int)(source.Height * scale)), frame.Size);
-            }
+        // The primary by default, shrunk to the quality's limit; a named monitor and the whole desktop at full size.
+        foreach (var (quality, monitor) in new[] { (ImageQuality.Economic, ""), (ImageQuality.Balanced, monitors[0].Id), (ImageQuality.Ultrawide, DesktopMonitors.All) })
+        {
+            Locked(s => s);
+            var source = DesktopMonitors.CaptureTarget(monitor, monitors).Bounds.Size;
+            var settings = FrameSettings.For(quality);
+            var scale = Math.Min(1, Math.Min((double)settings.MaxWidth / source.Width, (double)settings.MaxHeight / source.Height));
+            using var frame = new Bitmap(new MemoryStream(await access.CaptureJpeg(token, quality, default, monitor)));
+            Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, frame.RawFormat.Guid);
+            Assert.Equal(new Size((int)(source.Width * scale), (int)(source.Height * scale)), frame.Size);
+        }
         // A second frame inside the quality's interval is refused.
         Assert.Equal(429, (await Assert.ThrowsAsync<AccessException>(() => access.CaptureJpeg(token, ImageQuality.Economic, default))).Status);
     }

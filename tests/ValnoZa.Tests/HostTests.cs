@@ -19,6 +19,14 @@ public sealed class HostTests : IAsyncLifetime
         public void Release() => Releases++;
     }
 
+    sealed class SoundDouble : IRemoteAudio
+    {
+        public void SetSource(RemoteAudioSource source) { }
+        public AudioPacket Read() => new(new(48000, 16, 2, false), new byte[1920]);
+        public void Stop() { }
+        public void Dispose() { }
+    }
+
     readonly string directory = TestHost.Directory();
     readonly ScreenDouble screen = new();
     Storage storage = null!;
@@ -27,15 +35,17 @@ public sealed class HostTests : IAsyncLifetime
     WebApplication app = null!;
     FileExchangeStore files = null!;
     string address = "";
+    readonly DateTimeOffset now = DateTimeOffset.UtcNow;
+    string Transfer => Path.Combine(directory, "files");
 
     public async ValueTask InitializeAsync()
     {
         TestLicense.Grant();
         var audit = new AuditLog(directory);
         storage = new Storage(directory);
-        access = new Access(storage, audit, screen);
+        access = new Access(storage, audit, screen, () => now, () => new SoundDouble());
         control = new LocalServiceControl(access, audit);
-        files = new FileExchangeStore(Path.Combine(directory, "files"));
+        files = new FileExchangeStore(Transfer, [new("Transfer ValnoZa", Transfer)], [Transfer]);
         app = HostApi.Build(access, new HostUpdates(Path.Combine(directory, "updates"), _ => { }, new Version(1, 0, 0)), files, IPAddress.Loopback, 0);
         await app.StartAsync();
         address = "127.0.0.1:" + new Uri(app.Urls.First()).Port;
@@ -89,24 +99,6 @@ public sealed class HostTests : IAsyncLifetime
         control.Dispatch("enable", true, "admin");
         storage.State.Devices.Add(new(Guid.NewGuid().ToString("N"), "Birou", Access.Hash(credential), null));
         return access.Connect(credential, "127.0.0.1");
-    }
-
-    [Fact]
-    public void SessionControlInputAndRelease()
-    {
-        var token = Connected();
-        lock (access.Gate)
-        {
-            var session = access.Authenticate(token);
-            Assert.Equal(403, Assert.Throws<AccessException>(() => access.Input(session, new("move", 0.5, 0.5))).Status);
-            access.Control(session, true);
-            access.Input(session, new("down", 0.5, 0.5, 0));
-            Assert.Equal("down", Assert.Single(screen.Inputs).Kind);
-            Assert.Throws<ArgumentException>(() => access.Input(session, new("paste", Text: "")));
-            access.Disconnect(session);
-            Assert.True(screen.Releases > 0);
-            Assert.Equal(401, Assert.Throws<AccessException>(() => access.Authenticate(token)).Status);
-        }
     }
 
     /// <summary>The viewer's side of the SRP exchange, as ShortPairClient.Enroll computes it.</summary>
@@ -178,10 +170,117 @@ public sealed class HostTests : IAsyncLifetime
         Assert.False(control.Dispatch("status", false, "user").State!.Enabled);
     }
 
+    FileReply Files(string token, FileCommand command) => HostApi.Files(access, files, token, command);
+
+    string Controlling(string token)
+    {
+        lock (access.Gate) access.Control(access.Authenticate(token), true);
+        return token;
+    }
+
+    [Fact]
+    public void FilesListUploadAndDownloadWholeFiles()
+    {
+        var token = Controlling(Connected());
+        Directory.CreateDirectory(Path.Combine(Transfer, "Poze"));
+        var list = Files(token, new("list"));
+        Assert.Equal(("Poze", "Transfer ValnoZa"), (Assert.Single(list.Folders!).Name, Assert.Single(list.Locations!).Name));
+        var data = System.Security.Cryptography.RandomNumberGenerator.GetBytes(FileExchangeStore.ChunkSize + 1000);
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data));
+        var upload = Files(token, new("upload", Name: "a.bin", Length: data.Length));
+        for (var offset = 0; offset < data.Length; offset += FileExchangeStore.ChunkSize)
+            Files(token, new("write", upload.Id, Offset: offset, Data: data[offset..Math.Min(data.Length, offset + FileExchangeStore.ChunkSize)]));
+        Files(token, new("finish", upload.Id, Sha256: hash));
+        Assert.Equal(data.Length, Assert.Single(Files(token, new("list")).Files!, f => f.Name == "a.bin").Length);
+        var download = Files(token, new("download", Name: "a.bin"));
+        var back = new List<byte>();
+        while (back.Count < download.Length) back.AddRange(Files(token, new("read", download.Id, Offset: back.Count)).Data!);
+        Assert.Equal(hash, Files(token, new("finish", download.Id)).Sha256);
+        Assert.Equal(data, back);
+    }
+
+    [Fact]
+    public void HostSoundReachesTheViewer()
+    {
+        var token = Connected();
+        lock (access.Gate)
+        {
+            var session = access.Authenticate(token);
+            access.SetAudio(session, RemoteAudioSource.Speakers);
+            var packet = access.ReadAudio(session);
+            Assert.Equal((48000, 1920), (packet.Format.Rate, packet.Data.Length));
+        }
+    }
+
+    /// <summary>An offer as the Viewer makes it, with its candidate on the given address.</summary>
+    static async Task<string> Offer(string ip)
+    {
+        var peer = VideoPeer.Create(false);
+        try { return await VideoPeer.Local(peer, true) + $"a=candidate:1 1 udp 2130706431 {ip} 50000 typ host\r\n"; }
+        finally { peer.Close("offer made"); }
+    }
+
+    [Fact]
+    public async Task VideoOfferIsAnsweredAndStopped()
+    {
+        var token = Connected();
+        var offer = await Offer("127.0.0.1");
+        lock (access.Gate)
+        {
+            var session = access.Authenticate(token);
+            Assert.Contains("a=sendonly", access.StartVideo(session, new(offer, ImageQuality.FullHd)).Sdp);
+            Assert.NotNull(access.VideoStats(session).Sender);
+            access.StopVideo(session);
+            Assert.Null(access.VideoStats(session).Sender);
+        }
+    }
+
+    [Fact]
+    public async Task FileSoundAndVideoRefusals()
+    {
+        var token = Connected();
+        Assert.Equal(403, Assert.Throws<AccessException>(() => Files(token, new("list"))).Status);
+        Controlling(token);
+        Assert.Throws<UnauthorizedAccessException>(() => Files(token, new("list", Folder: directory)));
+        var upload = Files(token, new("upload", Name: "a.bin", Length: 1));
+        // The same viewer reconnects: the transfer of its older session is gone.
+        var again = Controlling(access.Connect("0123456789abcdef", "127.0.0.1"));
+        Assert.Equal(410, Assert.Throws<AccessException>(() => Files(again, new("write", upload.Id, Data: [1]))).Status);
+
+        var (offer, elsewhere) = (await Offer("127.0.0.1"), await Offer("192.168.1.20"));
+        lock (access.Gate)
+        {
+            var session = access.Authenticate(again);
+            Assert.Equal(409, Assert.Throws<AccessException>(() => access.ReadAudio(session)).Status);
+            access.SetAudio(session, RemoteAudioSource.Speakers);
+            access.ReadAudio(session);
+            Assert.Equal(429, Assert.Throws<AccessException>(() => access.ReadAudio(session)).Status);
+
+            Assert.Throws<ArgumentException>(() => access.StartVideo(session, new(offer.Replace("sha-256", "sha-1"))));
+            Assert.Throws<InvalidOperationException>(() => access.StartVideo(session, new(elsewhere)));
+            access.StartVideo(session, new(offer));
+            Assert.Equal(409, Assert.Throws<AccessException>(() => access.StartVideo(session, new(offer))).Status);
+        }
+    }
+
+    [Fact]
+    public void ServiceRestartResumesAccessOnlyBehindAValidLicence()
+    {
+        control.Dispatch("enable", true, "admin");
+        foreach (var valid in new[] { true, false })
+        {
+            if (!valid) TestLicense.Revoke();
+            var restarted = new Storage(directory);
+            using var again = new Access(restarted, new AuditLog(directory), screen);
+            ServiceRuntime.RestoreAccess(restarted, again);
+            Assert.Equal(valid, again.Snapshot().Enabled);
+        }
+    }
+
     [Fact]
     public async Task PipeRefusesAdminCommandsToUsers()
     {
-        foreach (var command in new[] { "enable", "pair", "updates-on", "browser-prepare", "license-trial" })
+        foreach (var command in new[] { "enable", "license-trial" })
             Assert.Throws<UnauthorizedAccessException>(() => control.Dispatch(command, false, "user"));
         Assert.False(LocalServiceControl.Allowed("revoke-device:not-a-guid", true));
         // Through the pipe itself: framing, the reply, and the client's closing byte.

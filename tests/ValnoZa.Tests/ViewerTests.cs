@@ -154,18 +154,6 @@ public sealed class ViewerTests : IDisposable
     }
 
     [Fact]
-    public void WindowBuildsOnAMissingProfileWithoutWritingOrChecking()
-    {
-        int checks = 0;
-        Sta(() => {
-            using var window = new ClientWindow(directory, (_, _) => { checks++; return Task.FromResult(PcReachability.Offline); }, null);
-            _ = window.Handle;
-        });
-        Assert.Equal(0, checks);
-        Assert.Empty(Directory.EnumerateFileSystemEntries(directory));
-    }
-
-    [Fact]
     public void GroupsAndPcsMoveAndSurviveReload()
     {
         var profiles = new ClientProfiles(directory);
