@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.IO.Pipes;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -107,7 +108,7 @@ public sealed class HostTests : IAsyncLifetime
         client = new();
         client.Init(ShortPairProtocol.Group, new Org.BouncyCastle.Crypto.Digests.Sha256Digest(), new Org.BouncyCastle.Security.SecureRandom());
         var a = client.GenerateClientCredentials(Convert.FromHexString(challenge.Salt),
-            ShortPairProtocol.Identity(storage.Certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256), challenge.Id, "Viewer"), System.Text.Encoding.UTF8.GetBytes(code));
+            ShortPairProtocol.Identity(storage.Certificate.GetCertHashString(HashAlgorithmName.SHA256), challenge.Id, "Viewer"), System.Text.Encoding.UTF8.GetBytes(code));
         client.CalculateSecret(ShortPairProtocol.PublicValue(challenge.B));
         return new(challenge.Id, ShortPairProtocol.Hex(a), ShortPairProtocol.Hex(client.CalculateClientEvidenceMessage()));
     }
@@ -185,8 +186,8 @@ public sealed class HostTests : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(Transfer, "Poze"));
         var list = Files(token, new("list"));
         Assert.Equal(("Poze", "Transfer ValnoZa"), (Assert.Single(list.Folders!).Name, Assert.Single(list.Locations!).Name));
-        var data = System.Security.Cryptography.RandomNumberGenerator.GetBytes(FileExchangeStore.ChunkSize + 1000);
-        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data));
+        var data = RandomNumberGenerator.GetBytes(FileExchangeStore.ChunkSize + 1000);
+        var hash = Convert.ToHexString(SHA256.HashData(data));
         var upload = Files(token, new("upload", Name: "a.bin", Length: data.Length));
         for (var offset = 0; offset < data.Length; offset += FileExchangeStore.ChunkSize)
             Files(token, new("write", upload.Id, Offset: offset, Data: data[offset..Math.Min(data.Length, offset + FileExchangeStore.ChunkSize)]));

@@ -1,11 +1,18 @@
 using Microsoft.Win32;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace RemotePC.Tests;
 
 /// <summary>
 /// A Host data folder for tests. Under Wine .NET can neither create an RSA certificate with its
-/// private key nor serve TLS, so the folder is seeded with a fixed test identity (a self-signed
-/// localhost certificate made for these tests) that Storage loads as its own.
+/// private key nor serve TLS, so the folder is seeded with a test identity that Storage loads as its own.
 /// </summary>
 internal static class TestHost
 {
@@ -19,5 +26,23 @@ internal static class TestHost
         return directory;
     }
 
-    const string Identity = "MIINXwIBAzCCDRUGCSqGSIb3DQEHAaCCDQYEgg0CMIIM/jCCBTIGCSqGSIb3DQEHBqCCBSMwggUfAgEAMIIFGAYJKoZIhvcNAQcBMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAj2ZQUfEkczoAICCAAwDAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEEGSDPyUD3ztvbLdleSAP+yqAggSwQeCRRauvhVou+SpampP/kN0iEfCuGiBraPfoGBiI/T80qvqTHZ8I7DOcv1FdAhr6dhMg//AyQHfWaQc0c3ypkcgHWtpvBuPItPJlqZDgGWJRn5kXwSehmOYp2jaYnvspwJMhp/ll42Rk1rZ3QJC/drUhaxNcs4Y4COPNa2T1WTunTY31RZ4g/AZRzxdGxse0bCNYvcUgcFciD8A3gbC+VGKl76foSDfq6bVrMc9Dl5ubWZY3BJ3bDnrM0apqBhauaXkbDvzDnEfx6JeKvSn3xUYTNjB+qJBvzxWgXgCYS2mlDEoxL/g2s7/F9ty+3RYDPtb+pO1bbTo7Xw7WhgLdMZ8PIoc/IZR/tul54dEFAZ7WPdh1YcHk5aquH5pfbR3Bs52UuO7Mfrgth8d83tbZoPNf/Iv8xxcXU3Xw6uccn17P0RIHOOWrRdP78TdEgXxRvzgCDCuWmp03UJJTSAaHDH6yfa4OQW4XgJRot6VSzEBzeD5bxoQUexiefCSIkDgusDs6eJBY+zG80o9mvfaaT/kpQbfEtFWN+CuIm3FFddCYL9HMge4BLGQj5UclFSt9iVGLtaBQ+wt4TnftS8JXsMtsWWbFB6Ldw00bPzujkjh0Z80qavttDIGh8j2NJYeKRh1USIs6j0dV7AqAaD/lMWe3klAgRK5cGz5tMkumrZEOB+dKwI3qsMYYN+yW+lcjtpOrer6QePHqgeSCucDg9+5AIuAivQpe4JCDixb4p0hHsay2V/SyqjnstHzDG6i+8zb7aSGSyOKV8lunIpSR7J9/4CbmIxyOOnzKXXBEs8bqFi3jDlKjFqWK0kqB2Q5T78AP3aeOIOSj5yaqIenEXJn51q7vruLk2bBsUu3Zro8amAzwoCTFsJRbfY3qBuAX7Ia4l09P6UPzGUBhxdINYd+ltDNXfx63Dr30w7m/5t42vnfeBCRHS1EhEXIx8Z6b/ydeuSgI8fXNNAI/0Ll4FOxfWDB7HtehF/B2rzwZLZWPIRy9Q67zR7NHdMOyX8gGUXaCWz3OjXZOYDUcKsD8/0bLcFcDX5GqdxWXhFA+8oCSjK6NPBLCA1BkNRYjmVGLNZfJn4OBOH1CETkud5rP/yYjkwAt/cqITQezcSnjIeE0svpX4X7HzUOkYAhd5E6S96qBCr7nXCvm53tPtSrnlu5x93GVcfTwGgQV73gZzOZZ/IigFOdsrKAdEsOn1iN0IMcot7ALgOEftVHk5Wt/Klv/IG+Rlsq6NeRk07BiI/MtHKXzeGqZ38IdrAf0Ih7Y5wvjwjdkwMEXPaS8fUf32OPJs8s1DvV+BOh863OwZ40ZpDl1Ftvkcp/li+IvfHwuBeN8nn2EYZaY/4NycjgOFBBTQi5tqPTh5phBtNnhlD5GyQOSIXK6J/gE4IONEpZu1SKvm7XwY2l/19etaDHvNZoCRpWiypXr2z17ZGrYFrHO2MQnumxVVPISmAGK+1EoojZ5G9zlNLNiCzuD4RH2DfQfoqke7mht5vD35gZu0kKvsXy1pyhYs87cZuOYqqnGfFp+iAPrOonBVm2+riB1KPo5/GtG8RDi/gVTs21OuwTtU980U7dOHdgi/5HYh+YiMIIHxAYJKoZIhvcNAQcBoIIHtQSCB7EwggetMIIHqQYLKoZIhvcNAQwKAQKgggdxMIIHbTBXBgkqhkiG9w0BBQ0wSjApBgkqhkiG9w0BBQwwHAQIEsRKyqULZWMCAggAMAwGCCqGSIb3DQIJBQAwHQYJYIZIAWUDBAEqBBBriCccjznC72waTNigS0i9BIIHECd7I+yff+6G+HeXj+/buhtJJbl3ypwQrjmQDFwAFb+JAcm0BK+5r+UOb3/EnfpNwZ2Q+1oiAEwLr4/PKkvLdPTtl3bnLDaGpyoyemevvvfFlvN12FhWDYuEjtDyQ44TFeP16HHKctMIWuIvnIo1S6cW1Yta0FcycH59k8pxujBQYiPdm9vlC3LFQhp8BsLZ0CjXU02H7nRpQ4cGwR8BFv0IR0c9xp9gHgNwP0EmCDCZs5xGm6D5M4Ho4rROqJ5clABjkSZXE540zG82XdVOMgYLI4/DP9V48RXSxi0WFW5azf8TGHKbYGaoX/Ur33PT+uQfF5zhma7N4T20qClWqfxjzxFn0FCRvs4pFRUKbVogvdtM2F3c398C8KxlnewPkCEQH3fKo6m/bfHE1WXwxSqmWtQDCvt6ywKYsaLcG9gxZwif/2sVLt4Rl2F+BXasC9lFQs3PK6CJL2tIpQxL3mSani/E3yakyo5MPa52qajlTr1a8ywrdqT3cPPa1zBWaYT+j8CKb6fmB0Ifg6JbGjZMPfYazegjXrnvxP2NUAr48uUJhkBROT2odFw2JBjDUXr6SIIEVaHax+flYhZMwuqDYghxMFr1oWFU07HHXn/jIH9j0DBH4g50NsWRQTEeiPlJizWbvMjaU6jRpkGXPH0GcMDh37Xb1OWpn3dub1Rw8IXZugGiFdBSESZQBScNg6+EJhBXZh8oCwhhWOxT57Dn+bgQDC5ys6KY2QpGWq8gROAA3RqlrNkP/wFcBifKG7H52IaxwJXRPckdZm8HvVzU7cIPlXlNzgWL7G6KRr86QZEqLFq6guodzExqTkOXmmTwY1xNh2PGrpXFfhIwLg97c88wmwJrhEd0GMhaaqBZv0HZZuh8Y/igBQhOXJaneDOS/aVqV4BiZSiP/968JFlnJq2T+CtiumJebcja7O1gB+rhpbWOuJjqgd1ty4NYy0V73aAHz6+FpVY5zjkgpz0Gq+XmpOO/PJaPK43rcJutuRm12QPKoXXsheWaTZQuHHAbYCmwo+nbsuoSMqQPhfPBw7PXq8ml9NBdD7KOUJ6L21nCEfo939kup+flTFzDf07SC6xhwCZEgFmVMGn/Ueo/8ARRNAHuSCT9S2zng2btl/Gb+F9BQq/kHaEgJfFZYRRV3kFT86AMV1ovIzGUlp4KNyijt2+dmCWcW2tFnTv9dR7hh2zXubhIjmh8tEGmD99MvcdAqzcvXdCxwRgrtm9gCdPASVviLaoGWacT4qdbFN9gP1qx/1NW/F+H8T1EvPcILgfJJUifbRxh1nLxhMnnudkiWZFDag32vR+cqWhflLZfha2I1uJwKos1YWwPjT3V6NJ/oCKW6MK6mPWSMtTXvrZ4A+jRQK1GBhO55/nvmFPpwb21xXiZbq0w/w77f74UsN6+X1oNwL8a5EPrMsHAqtIo8IaI3vjMsLIX6yWesoudVsAEgQwpxWTTEW8kXOp3mL7hS6wXU+5r9Gj1awA4lSBM+uMdfITOkqLJMzLYv46L9Cz/zaZ1doZMP9ZgzniUTdToIQOfwbZRo7br3udCt3cT7u/Kt4uwWxa2OzsAmRkJUKtPKrfupV/dOfEY2VqRrF6Pp72I/HuG8vG4lhwMo1kpLa+iqBTI98HfIQ0Nm03VtgiN9sV7WtimGF8ykIQZODbgi/Pk3UuBvWwBtX+WKdGuXMGf/SwjxJEyVWV4FeLtq2HvGmGAu4Q4FLFe1OMDmMnLDKqYyH9IcUenPu67JtwccSulhGrV9llRwjPSLMYIMpbPGCDbW+HMkVewfy3Y7DoTNIYtsw/57XwXfeUd7XoWA7nMOUN/1rNqmwZaMfoXdM6+VHjOC/UwmzleZlCIxrt0kXnAWaHuQFzFYirR0vE7u2KE08BMYcWOfiFuKEWRYesGt+Nv2IPpgICnP9agPQRctnXChmIB1fbNpi2HG0FARHuNitAUYYSFimh2k0b/GtSAkJ7p32LxBDzSt2oZGlEdVR4INBcdUuR3E61XuQNoBYrmDdu/l9BmEuTubpG+pw/9tu+txIn7ezYSPsTLoi7M06hDH7EB4Bv4dKLyjbEoED6Z3UyKMr5msFULitc66jJK3FRblJwKSw62u4KoATRHmBNsuGPGCYrfpVIPf6ewjyUVd/scGpixPc+4jyVg6+gA7+c/7ylwY6OZ46DQf6ldX1aDd+fwRU1td54Ks2Pt4WnjBK/rZIUDKtil0Ym9/lbGfE3KoDKaY88E1iRz9HFjw+d3wGImiiLnNjcdf6AMHyZsQDdo5vh3mZvqo3k8EMourmBn+oOVaQtDWJ9ux6KZGZInGlnNzfawgMtcIAVHF01MrhA6pKQoBsuEry9staVu8vqiFXnfQ3G8MHgBQ9YA1sszOrcpjAvIFC1T+vhC80lXkCLiNOmj7paRMSUwIwYJKoZIhvcNAQkVMRYEFDvfAxz+KHKXHA9XowCnduSh8RciMEEwMTANBglghkgBZQMEAgEFAAQgfv3VztFhncjhBKgJSwW+/b82PaX7jnV99SmJcvI2REAECPsxSz15uH+GAgIIAA==";
+    /// <summary>A self-signed RSA certificate with its key, as PKCS#12, made with BouncyCastle (which works under Wine).</summary>
+    static readonly string Identity = Make();
+
+    static string Make()
+    {
+        var keys = GeneratorUtilities.GetKeyPairGenerator("RSA");
+        keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        var pair = keys.GenerateKeyPair();
+        var name = new X509Name("CN=RemotePC-Test");
+        var generator = new X509V3CertificateGenerator();
+        generator.SetSerialNumber(BigInteger.One); generator.SetIssuerDN(name); generator.SetSubjectDN(name); generator.SetPublicKey(pair.Public);
+        generator.SetNotBefore(DateTime.UtcNow.AddDays(-1)); generator.SetNotAfter(DateTime.UtcNow.AddYears(20));
+        // Certificates in 3DES too: Wine's bcrypt has no RC2, the default.
+        var store = new Pkcs12StoreBuilder().SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
+        store.SetKeyEntry("identity", new AsymmetricKeyEntry(pair.Private), [new X509CertificateEntry(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)))]);
+        using var pfx = new MemoryStream();
+        store.Save(pfx, [], new SecureRandom());
+        return Convert.ToBase64String(pfx.ToArray());
+    }
 }
