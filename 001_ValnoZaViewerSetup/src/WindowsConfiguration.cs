@@ -67,7 +67,8 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
     private void ChangeShortcuts(string previous, string? destination, bool remove)
     {
         var type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("Shortcut API unavailable.");
-        // The scratch folder sits beside the install folder and gets a new name on every call.
+        // The scratch folder sits beside the install folder, gets a new name on every call and is
+        // deleted at the end of it.
         var snapshots = Path.Combine(Path.GetDirectoryName(destination ?? previous)!, ".valnoza-shortcuts-" + Guid.NewGuid().ToString("N"));
         SafeFiles.Protect(snapshots);
         dynamic shell = Activator.CreateInstance(type)!;
@@ -117,7 +118,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
                 }
             }
         }
-        finally { Marshal.FinalReleaseComObject(shell); }
+        finally { Marshal.FinalReleaseComObject(shell); try { Directory.Delete(snapshots, true); } catch { } }
     }
     private static IEnumerable<string> EnumerateLinks(string folder, bool recurse)
     {

@@ -80,10 +80,12 @@ internal sealed class AutomaticViewerBackup
     }
     internal async Task<bool> Synchronize(bool force = false)
     {
-        // Without force, calls before retryAfter are refused, and a second caller waits at most
-        // one second for a running upload before returning false.
+        // Without force, calls before retryAfter (five minutes after a failure) are refused, and a
+        // second caller waits at most one second for a running upload before returning false.
         if ((!force && DateTimeOffset.UtcNow < retryAfter) || !await upload.WaitAsync(TimeSpan.FromSeconds(1))) return false;
-        try { return await SynchronizeCore(); } finally { upload.Release(); }
+        try { return await SynchronizeCore(); }
+        catch { retryAfter = DateTimeOffset.UtcNow.AddMinutes(5); NeedsAttention = true; status = L.T("Backup automat: copia nu a putut fi salvată în folderul ales."); throw; }
+        finally { upload.Release(); }
     }
     private async Task<bool> SynchronizeCore()
     {

@@ -16,6 +16,7 @@ internal sealed class GpuFrameRenderer : IDisposable
 {
     [System.Runtime.InteropServices.DllImport("kernel32.dll")] private static extern uint WaitForSingleObject(nint handle, uint milliseconds);
     [System.Runtime.InteropServices.DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")] private static extern bool ReleaseSemaphore(nint handle, int count, nint previous);
     private ViewerGpuDevice? shared; private ID2D1DeviceContext? context; private IDXGISwapChain2? swap; private ID2D1Bitmap1? target, source; private Size outputSize = Size.Empty; private Size sourceSize = Size.Empty; private nint window; private nint frameReady; private nint uploadBuffer; private int uploadBytes; private long uploadedVersion = -1, uploads, busyFrames; private bool unavailable; private string? failure;
     private readonly VideoTimingCounter uploadTiming = new(), drawTiming = new(), presentTiming = new();
     /// <summary>
@@ -58,8 +59,9 @@ internal sealed class GpuFrameRenderer : IDisposable
             var presentStart = Stopwatch.GetTimestamp();
             var presented = swap.Present(0, PresentFlags.DoNotWait);
             presentTiming.Add(presentStart);
-            // The code counts this Present result as a busy frame, not as a failure.
-            if (presented.Code == unchecked((int)0x887A000A)) { busyFrames++; return GpuPaintResult.Busy; }
+            // This Present result counts as a busy frame, not as a failure; no frame was queued, so
+            // the latency signal taken above is given back for the next call.
+            if (presented.Code == unchecked((int)0x887A000A)) { ReleaseSemaphore(frameReady, 1, 0); busyFrames++; return GpuPaintResult.Busy; }
             presented.CheckError();
             return GpuPaintResult.Presented;
         }

@@ -82,7 +82,7 @@ internal static class HostRestoreTransaction
             SafeFiles.Write(Path.Combine(directory, "identity.dpapi"),
                 protectedState);
             replaced = true;
-            start();
+            if (wasRunning) start();
             File.Delete(Path.Combine(directory, JournalName));
         }
         catch

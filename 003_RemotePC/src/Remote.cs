@@ -200,7 +200,7 @@ public sealed class RemoteScreen : Control
                 // A GPU failure is recorded and disables GPU selection permanently. The handle is
                 // recreated later through BeginInvoke because recreating it inside OnPaint is not
                 // allowed.
-                if (gpuSelected && !printing)
+                if (gpuSelected && !printing && frame is null or Bitmap)
                 {
                     gpuFailure = gpu.Read().FallbackReason ?? "GPU unavailable";
                     gpuSelected = false;

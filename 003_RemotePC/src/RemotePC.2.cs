@@ -357,8 +357,10 @@ namespace RemotePC
                     // host's message.
                     if (state.Phase is "cancelled" or "failed" or "succeeded" or "rolled_back") throw new InvalidOperationException(state.Message);
                 }
-                // No is the default button, so pressing Enter does not start an install that drops
-                // every connection.
+                // The five-minute limit ends with the verification, so the time the question stays
+                // open does not cancel the install request. No is the default button, so pressing
+                // Enter does not start an install that drops every connection.
+                timeout.CancelAfter(Timeout.InfiniteTimeSpan);
                 if (MessageBox.Show(this, L.F($"Versiunea verificată {manifest.Version} este pregătită pe {hostName}. Instalarea pornește imediat; toate conexiunile se vor reîntrerupe temporar și vor reveni prin evadare automată dacă noua versiune nu răspunde.{Environment.NewLine}{Environment.NewLine}Continui?"), L.T("Confirmi actualizarea gazdei?"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                 {
                     await connection.UpdateAction(state.Id, "install", timeout.Token);

@@ -43,7 +43,7 @@ namespace RemotePC {
 				string target=Path.Combine(destination,Path.GetFileName(file));
 				using var from=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read);
 				if(from.Length>24*1024*1024)throw new IOException(L.T("Profilul este prea mare pentru backup."));
-				using var to=new FileStream(target,FileMode.CreateNew);from.CopyTo(to);to.Flush(true);
+				using(var to=new FileStream(target,FileMode.CreateNew)){from.CopyTo(to);to.Flush(true);}
 				hashes[Path.GetFileName(file)]=Hash(target);
 			}
 			File.WriteAllBytes(Path.Combine(destination,"files.json"),JsonSerializer.SerializeToUtf8Bytes(hashes));
@@ -146,7 +146,7 @@ namespace RemotePC {
 				bool found=false;
 				// Only viewer processes whose image is the installed exe count; other copies and
 				// this process are ignored, and processes whose module cannot be read are skipped.
-				foreach(var process in Process.GetProcessesByName("ValnoZa")){using(process){if(process.Id==Environment.ProcessId)continue;try{if(process.MainModule?.FileName?.Equals(Path.Combine(InstallDirectory,"ValnoZa.exe"),StringComparison.OrdinalIgnoreCase)==true)found=true;}catch(InvalidOperationException){continue;}}}
+				foreach(var process in Process.GetProcessesByName("ValnoZa")){using(process){if(process.Id==Environment.ProcessId)continue;try{if(process.MainModule?.FileName?.Equals(Path.Combine(InstallDirectory,"ValnoZa.exe"),StringComparison.OrdinalIgnoreCase)==true)found=true;}catch(InvalidOperationException){continue;}catch(System.ComponentModel.Win32Exception){continue;}}}
 				if(!found)return;if(timer.Elapsed>timeout)throw new IOException(L.T("Viewerul este încă deschis. Închide-l și pe celelalte conturi Windows și încearcă din nou."));Thread.Sleep(250);
 			}
 		}

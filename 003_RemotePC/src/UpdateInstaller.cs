@@ -126,8 +126,9 @@ internal static class UpdateInstaller
             if(copied?.ToString(3)!=next.Version)throw new InvalidDataException(L.T("Versiunea programului nu corespunde manifestului."));
             var test=new ProcessStartInfo(Path.Combine(candidate,"ValnoZa.exe"),"--update-self-test"){UseShellExecute=false,CreateNoWindow=true};
             // The new binary must start and pass its self-test within 30 seconds before the
-            // running service is stopped.
-            using(var process=Process.Start(test))if(!process!.WaitForExit(30000)||process.ExitCode!=0)throw new IOException(L.T("Noua versiune nu trece verificarea de pornire."));
+            // running service is stopped; on timeout it is killed and briefly awaited so its files
+            // in the candidate folder are released.
+            using(var process=Process.Start(test)){if(!process!.WaitForExit(30000)){process.Kill();process.WaitForExit(5000);}if(!process.HasExited||process.ExitCode!=0)throw new IOException(L.T("Noua versiune nu trece verificarea de pornire."));}
             Swap(install,candidate,backup,StopInstalled,()=>StartAndCheck(next.Version),()=>StartAndCheck(null));
             HostUpdates.WriteState(job,state with{Phase="succeeded",Version=next.Version,Message=L.T("Actualizare instalată; serviciul este disponibil")});
             Audit(job,"update_succeeded_"+next.Version);

@@ -93,6 +93,7 @@ sealed class ViewerUpdateWindow : Form
             var wait = Stopwatch.StartNew();
             while (wait.Elapsed < TimeSpan.FromMinutes(4))
             {
+                var exited = helper.HasExited;
                 var progress = ViewerUpdateInstaller.ReadState(id);
                 if (progress != null)
                 {
@@ -103,9 +104,9 @@ sealed class ViewerUpdateWindow : Form
                     // Any other terminal phase reports the helper's own message as the failure.
                     if (ViewerUpdateInstaller.Terminal(progress.Phase)) throw new IOException(progress.Message);
                 }
-                // State is checked before exit, so a helper that wrote "ready" and then quit still
-                // counts as prepared.
-                if (helper.HasExited) throw new IOException(L.T("Actualizatorul s-a închis înainte de pregătire. Viewerul existent nu a fost înlocuit."));
+                // Exit is sampled before the state is read, so a helper that wrote "ready" and then
+                // quit still counts as prepared.
+                if (exited) throw new IOException(L.T("Actualizatorul s-a închis înainte de pregătire. Viewerul existent nu a fost înlocuit."));
                 await Task.Delay(350);
             }
             throw new IOException(L.T("Pregătirea durează prea mult. Viewerul rămâne deschis; verifică spațiul liber și încearcă din nou."));

@@ -3,7 +3,8 @@ using Xunit;
 namespace RemotePC.Tests;
 
 /// <summary>
-/// The Viewer update's folder swap and rollback (ViewerUpdateInstaller.Swap / Restore) on folders in a temp directory.
+/// The Viewer update's profile backup, folder swap and rollback (ViewerUpdateInstaller.BackupProfile / Swap / Restore)
+/// on folders in a temp directory.
 /// ViewerUpdateInstaller.Run itself (prepare, apply, recover) is not driven here: it takes no test key (packages are
 /// checked against the release trust key only), must run from the installed Viewer folder and from a runner copy
 /// under Program Files, and registers an ONSTART task as SYSTEM with schtasks. The check passed to Swap stands in for
@@ -46,5 +47,17 @@ public sealed class ViewerUpdateTests : IDisposable
         string failed = Assert.Single(Directory.GetDirectories(directory, "ValnoZa Viewer.failed-" + id + "-*"));
         Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(failed, "version.txt")));
         Assert.False(ViewerUpdateInstaller.Restore(Install, id));
+    }
+
+    [Fact]
+    public void ProfileBackupCopiesEachProfileFileWithItsHash()
+    {
+        string profile = Path.Combine(directory, "profile"), backup = Path.Combine(directory, "update-backups", id);
+        Directory.CreateDirectory(profile); File.WriteAllText(Path.Combine(profile, "profiles.dpapi"), "list"); File.WriteAllText(Path.Combine(profile, "notes.txt"), "-");
+        ViewerUpdateInstaller.BackupProfile(profile, backup);
+        Assert.Equal("list", File.ReadAllText(Path.Combine(backup, "profiles.dpapi")));
+        var hashes = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllBytes(Path.Combine(backup, "files.json")))!;
+        Assert.Equal(ViewerUpdateInstaller.Hash(Path.Combine(profile, "profiles.dpapi")), Assert.Single(hashes).Value);
+        Assert.False(File.Exists(Path.Combine(backup, "notes.txt")));
     }
 }
