@@ -22,7 +22,7 @@ internal sealed class DurableTransaction(string root, Action<string> createDirec
   // Any unfinished transaction blocks a new one, which keeps at most one pending journal.
   createDirectory(root);SafeFiles.NoLinks(root);if(Pending().Any())throw new IOException("Recover the previous Viewer transaction first.");bool old=Directory.Exists(previous);
   var r=new Record(2,Guid.NewGuid().ToString("N"),action,"Prepared",destination,previous,old,Sid,old?SafeFiles.DirectoryIdentity(previous):null,null);
-  createDirectory(Folder(r));configuration.CaptureSnapshot(Path.Combine(Folder(r),"configuration.json"));Save(r);return r;
+  createDirectory(Folder(r));configuration.CaptureSnapshot(Snapshot(r));Save(r);return r;
  }
  IEnumerable<Record> Pending()
  {if(!Directory.Exists(root))yield break;SafeFiles.NoLinks(root);foreach(string folder in Directory.GetDirectories(root)){string id=Path.GetFileName(folder);if(!Guid.TryParseExact(id,"N",out _))throw new IOException("Unknown journal directory.");string state=Path.Combine(folder,"state.json");if(!File.Exists(state))continue;Record r=DurableJson.Read<Record>(state);if(r.Schema!=2||r.Id!=id||r.Action is not("Install"or"Uninstall")||!Phases.Contains(r.Phase)||r.HadOld!=(r.OldIdentity is not null))throw new IOException("Invalid transaction identity/state.");if(r.Phase is "RolledBack"or"CleanupComplete")continue;if(r.Action=="Install"&&r.Phase=="Committed")continue;if(r.Sid!=Sid)throw new IOException("Recovery requires the original Windows identity.");validateDestination(r.Destination);validateDestination(r.Previous);var parent=Path.GetFullPath(r.Destination);
@@ -76,7 +76,7 @@ void Rollback(Record r,IRecoverableConfiguration configuration)
  // with the configuration snapshot not yet restored and every directory left where it is.
  foreach(var p in new[]{r.Destination,r.Previous,Candidate(r),Backup(r),Removed(r)})SafeFiles.NoLinks(p);if(r.HadOld){string source=r.Action=="Install"?Backup(r):Removed(r);string existing=Directory.Exists(source)?source:r.Previous;if(!Directory.Exists(existing)||SafeFiles.DirectoryIdentity(existing)!=r.OldIdentity)throw new IOException("Original directory identity missing or changed; recovery stopped without restoring configuration.");}
  (configuration as IHostLifecycle)?.BeforeRollback(Snapshot(r));
- configuration.RestoreSnapshot(Path.Combine(Folder(r),"configuration.json"));checkpoint?.Invoke("rollback:configuration");
+ configuration.RestoreSnapshot(Snapshot(r));checkpoint?.Invoke("rollback:configuration");
  // If the destination reappeared after the uninstall move, both trees are kept rather than picking
  // one.
  if(r.Action=="Uninstall"){if(Directory.Exists(Removed(r))){if(Directory.Exists(r.Destination))throw new IOException("Ambiguous uninstall rollback; all evidence retained.");DurableJson.MoveDirectory(Removed(r),r.Destination);}}

@@ -33,21 +33,13 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
         directory = key?.GetValue("InstallDirectory"); language = key?.GetValue("Language");
     }
     internal string? Registered => directory as string;
-    internal string HostDirectory
+    internal string HostDirectory => InstallDirectory("Host");
+    internal string ViewerDirectory => InstallDirectory("Viewer");
+    /// <summary>The product's registered folder, or its default under Program Files.</summary>
+    private string InstallDirectory(string product)
     {
-        get
-        {
-            using var key = machine.OpenSubKey(@"SOFTWARE\ValnoZa\Host");
-            return key?.GetValue("InstallDirectory") as string ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ValnoZa Host");
-        }
-    }
-    internal string ViewerDirectory
-    {
-        get
-        {
-            using var key = machine.OpenSubKey(@"SOFTWARE\ValnoZa\Viewer");
-            return key?.GetValue("InstallDirectory") as string ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ValnoZa Viewer");
-        }
+        using var key = machine.OpenSubKey(@"SOFTWARE\ValnoZa\" + product);
+        return key?.GetValue("InstallDirectory") as string ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ValnoZa " + product);
     }
     public void Apply(string destination, string? previous, string selectedLanguage)
     {
