@@ -1,5 +1,8 @@
 using System.Reflection;
 
+// The lease is process-wide, so a test that revokes it must not run beside one that needs it.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RemotePC.Tests;
 
 /// <summary>
