@@ -13,7 +13,7 @@ internal static class ManifestReader
     internal static PayloadManifest Read(byte[] bytes, ReleasePolicy policy)
     {
         policy.Validate();
-        if (ValnoZa.Viewer.Setup.Hash.Of(bytes) != policy.ManifestSHA256)
+        if (Hash.Of(bytes) != policy.ManifestSHA256)
             throw new InvalidDataException("Manifest hash is not approved.");
         var manifest = JsonSerializer.Deserialize<PayloadManifest>(bytes)
             ?? throw new InvalidDataException("Empty manifest.");
@@ -25,7 +25,7 @@ internal static class ManifestReader
         foreach (var entry in manifest.Files)
         {
             var name = RelativeName(entry.Path);
-            if (!seen.Add(name) || entry.Bytes < 0 || !ValnoZa.Viewer.Setup.Hash.IsValid(entry.SHA256))
+            if (!seen.Add(name) || entry.Bytes < 0 || !Hash.IsValid(entry.SHA256))
                 throw new InvalidDataException("Invalid/duplicate manifest entry.");
         }
         // Each binary the policy requires to be signed must appear in the manifest.

@@ -32,12 +32,12 @@ internal static class Program
             using var selfDirectory = new DirectoryLease(Path.GetDirectoryName(executable)!, true);
             using var selfLock = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read);
             trust.VerifyEngine(executable);
-            using var operationMutex = new System.Threading.Mutex(false, @"Global\RemotePC-ViewerUpdateTransaction");
+            using var operationMutex = new Mutex(false, @"Global\RemotePC-ViewerUpdateTransaction");
             bool owned;
             // An abandoned mutex means an earlier run died while holding it; ownership passes to
             // this run, and journal recovery handles the leftover work.
             try { owned = operationMutex.WaitOne(0); }
-            catch (System.Threading.AbandonedMutexException) { owned = true; }
+            catch (AbandonedMutexException) { owned = true; }
             if (!owned) throw new IOException("Another Viewer update is running.");
             try { Execute(options, policy, trust); }
             finally { operationMutex.ReleaseMutex(); }
@@ -154,7 +154,7 @@ internal static class Program
 
     private static void AssertClosed(string destination, string? previous)
     {
-        foreach (var process in System.Diagnostics.Process.GetProcesses())
+        foreach (var process in Process.GetProcesses())
         {
             using (process)
             {

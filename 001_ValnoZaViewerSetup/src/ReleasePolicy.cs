@@ -17,7 +17,7 @@ internal sealed record ReleasePolicy(
         // uppercase hex digits, at least one certificate is pinned and the signed files are
         // exactly ValnoZa.dll and ValnoZa.exe in any order.
         if (Product is not "Viewer"
-            || !System.Version.TryParse(Version, out var parsedVersion)
+            || !System.Version.TryParse(Version, out _)
             || !Hash.IsValid(ManifestSHA256)
             || PublisherCertificateSHA256.Length == 0
             || PublisherCertificateSHA256.Any(hash => !Hash.IsValid(hash))

@@ -11,9 +11,9 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
 {
 #if HOST_SETUP
     // The Host setup builds this file too; its registration and language live under the Host key.
-    internal const string ViewerKey = @"SOFTWARE\ValnoZa\Host";
+    internal const string ProductKey = @"SOFTWARE\ValnoZa\Host";
 #else
-    internal const string ViewerKey = @"SOFTWARE\ValnoZa\Viewer";
+    internal const string ProductKey = @"SOFTWARE\ValnoZa\Viewer";
 #endif
     /// <summary>
     /// The 64-bit view is opened explicitly so the same key is read and written whatever the
@@ -27,7 +27,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
     private string? snapshotPath;
     internal WindowsConfiguration()
     {
-        using var key = machine.OpenSubKey(ViewerKey);
+        using var key = machine.OpenSubKey(ProductKey);
         // These are kept as raw objects from before any change, so CaptureSnapshot can refuse
         // non-string values and Rollback can restore them.
         directory = key?.GetValue("InstallDirectory"); language = key?.GetValue("Language");
@@ -44,7 +44,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
     public void Apply(string destination, string? previous, string selectedLanguage)
     {
         changed = true;
-        using var key = machine.CreateSubKey(ViewerKey);
+        using var key = machine.CreateSubKey(ProductKey);
         key.SetValue("InstallDirectory", destination, RegistryValueKind.String); key.SetValue("Language", selectedLanguage, RegistryValueKind.String);
         // Shortcuts move only when the folder really changes; the comparison ignores case.
         if (previous is not null && !previous.Equals(destination, StringComparison.OrdinalIgnoreCase)) ChangeShortcuts(previous, destination, false);
@@ -52,7 +52,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
     public void Remove(string destination)
     {
         changed = true;
-        using var key = machine.OpenSubKey(ViewerKey, true);
+        using var key = machine.OpenSubKey(ProductKey, true);
         key?.DeleteValue("InstallDirectory", false);
         ChangeShortcuts(destination, null, true);
     }
@@ -123,7 +123,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
         // Links are restored in reverse, so the most recent change is undone first.
         foreach (var item in shortcuts.AsEnumerable().Reverse()) { using var parent = new DirectoryLease(Path.GetDirectoryName(item.Path)!, true); using var stream = SafeFiles.OpenSingleLinkForUpdate(item.Path, true); stream.Position = 0; stream.Write(item.Bytes); stream.SetLength(item.Bytes.Length); stream.Flush(true); }
         // The registry is rewritten only if Apply or Remove ran.
-        if (!changed) return; using var key = machine.CreateSubKey(ViewerKey); Restore(key, "InstallDirectory", directory); Restore(key, "Language", language);
+        if (!changed) return; using var key = machine.CreateSubKey(ProductKey); Restore(key, "InstallDirectory", directory); Restore(key, "Language", language);
     }
     public void CaptureSnapshot(string path)
     {
@@ -147,7 +147,7 @@ internal sealed class WindowsConfiguration : IRecoverableConfiguration, IDisposa
             if (!shortcut.Path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) || !allowed.Any(p => shortcut.Path.StartsWith(p.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase)) || Path.GetFullPath(shortcut.Path) != shortcut.Path) throw new IOException("Snapshot shortcut is outside the allowed shell folders.");
             using var parent = new DirectoryLease(Path.GetDirectoryName(shortcut.Path)!, true); using var stream = SafeFiles.OpenSingleLinkForUpdate(shortcut.Path, true); stream.Position=0; stream.Write(shortcut.Bytes); stream.SetLength(shortcut.Bytes.Length); stream.Flush(true);
         }
-        using var key = machine.CreateSubKey(ViewerKey); Restore(key, "InstallDirectory", snapshot.Directory); Restore(key, "Language", snapshot.Language);
+        using var key = machine.CreateSubKey(ProductKey); Restore(key, "InstallDirectory", snapshot.Directory); Restore(key, "Language", snapshot.Language);
     }
     /// <summary>
     /// A null value deletes the entry, and a missing entry is not an error.
