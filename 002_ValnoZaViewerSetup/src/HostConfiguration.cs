@@ -28,8 +28,8 @@ internal sealed class HostConfiguration(string previous, string destination) : I
   // Holding a read handle with FileShare.Read keeps the executable from being replaced while its
   // signature is verified.
   if(service is not null){using var _=new FileStream(Exe(previous),FileMode.Open,FileAccess.Read,FileShare.Read);new Authenticode().VerifyEngine(Exe(previous));}
-  using var machine=Machine;using var runKey=machine.OpenSubKey(ServiceKey);using var autostartKey=machine.OpenSubKey(RunKey);
-  object? env=runKey?.GetValue("Environment");object? value=autostartKey?.GetValue("RemotePC Status");
+  using var machine=Machine;using var serviceKey=machine.OpenSubKey(ServiceKey);using var autostartKey=machine.OpenSubKey(RunKey);
+  object? env=serviceKey?.GetValue("Environment");object? value=autostartKey?.GetValue("RemotePC Status");
   if(env is not null and not string[]||value is not null and not string)throw new IOException("Unexpected Host configuration value type.");
   // Only the exact command for the previous install counts as ours; any other value under this
   // name is left alone and aborts the capture.

@@ -37,9 +37,9 @@ internal static class Program
             if (!Environment.Is64BitProcess || !OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000)) throw new IOException("Windows 11 x64 required.");
             using var identity = WindowsIdentity.GetCurrent();
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)) throw new IOException("Windows administrator approval required.");
-            using var literal = Assembly.GetExecutingAssembly().GetManifestResourceStream("HostReleasePolicy.json")
+            using var policyStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("HostReleasePolicy.json")
                 ?? throw new IOException("Candidate only: no approved embedded release policy.");
-            var policy = JsonSerializer.Deserialize<ReleasePolicy>(literal) ?? throw new IOException("Invalid policy.");
+            var policy = JsonSerializer.Deserialize<ReleasePolicy>(policyStream) ?? throw new IOException("Invalid policy.");
             policy.Validate();
             var trust = new Authenticode();
             var exe = Environment.ProcessPath ?? throw new IOException("Missing executable identity.");
@@ -74,32 +74,32 @@ internal static class Program
             Console.WriteLine(JsonSerializer.Serialize(new { Valid = true, Product = "Host", Version = policy.Version, Files = verified.Files.Count, Installed = false }));
             return;
         }
-        var roots = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        var secureState = Path.Combine(roots, "ValnoZa Host Transactions");
-        if (Directory.Exists(secureState)) SafeFiles.ProtectedTree(secureState);
+        var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        var journal = Path.Combine(programFiles, "ValnoZa Host Transactions");
+        if (Directory.Exists(journal)) SafeFiles.ProtectedTree(journal);
         // Any interrupted transaction is finished or rolled back first; when recovery did work
         // this run stops so the request is retried against a settled state.
         using (var recoveryConfiguration = new HostConfiguration("", ""))
         {
-            var recovery = new DurableTransaction(secureState, SafeFiles.Protect, path => { SafeFiles.Destination(path, recoveryConfiguration.ViewerDirectory); SafeFiles.ProtectedTree(path); }, null);
+            var recovery = new DurableTransaction(journal, SafeFiles.Protect, path => { SafeFiles.Destination(path, recoveryConfiguration.ViewerDirectory); SafeFiles.ProtectedTree(path); }, null);
             if (recovery.Recover(recoveryConfiguration) != 0) throw new IOException("Previous Host transaction recovered safely. Rerun the requested operation; this attempt did not install or uninstall a new release.");
         }
         using var registration = new WindowsConfiguration();
-        var lowercase = Path.Combine(roots, "ValnoZa Host");
-        var legacy = Path.Combine(roots, "RemotePC");
+        var current = Path.Combine(programFiles, "ValnoZa Host");
+        var legacy = Path.Combine(programFiles, "RemotePC");
         // With no registration, the legacy directory is detected before the current one by the
         // presence of its executable.
-        var registered = registration.Registered ?? (File.Exists(Path.Combine(legacy, "RemotePC.exe")) ? legacy : File.Exists(Path.Combine(lowercase, "ValnoZa.exe")) ? lowercase : null);
-        var requested = options.Action == "uninstall" ? (registered ?? lowercase) : (options.Destination ?? registered ?? lowercase);
+        var registered = registration.Registered ?? (File.Exists(Path.Combine(legacy, "RemotePC.exe")) ? legacy : File.Exists(Path.Combine(current, "ValnoZa.exe")) ? current : null);
+        var requested = options.Action == "uninstall" ? (registered ?? current) : (options.Destination ?? registered ?? current);
         // An install never targets the legacy directory; it is moved to the current one.
-        if (options.Action == "install" && requested.Equals(legacy, StringComparison.OrdinalIgnoreCase)) requested = lowercase;
+        if (options.Action == "install" && requested.Equals(legacy, StringComparison.OrdinalIgnoreCase)) requested = current;
         var destination = SafeFiles.Destination(requested, registration.ViewerDirectory);
         if (registered != null) registered = SafeFiles.Destination(registered, registration.ViewerDirectory);
         // The only directory change allowed without an uninstall is moving from the legacy
         // directory to the current one.
         if (registered != null && !registered.Equals(destination, StringComparison.OrdinalIgnoreCase))
         {
-            if (!registered.Equals(legacy, StringComparison.OrdinalIgnoreCase) || !destination.Equals(lowercase, StringComparison.OrdinalIgnoreCase))
+            if (!registered.Equals(legacy, StringComparison.OrdinalIgnoreCase) || !destination.Equals(current, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Uninstall first to change the installation directory.");
         }
         // A fresh install needs an empty or absent directory so no unrelated files are taken over
@@ -116,23 +116,23 @@ internal static class Program
         // yet.
         using var parentLease = new DirectoryLease(protectionPaths.Count > 0 ? Path.GetDirectoryName(protectionPaths.Peek())! : parent, true);
         using var configuration = new HostConfiguration(registered ?? destination, destination);
-        var transaction = new DurableTransaction(secureState, SafeFiles.Protect, path => { SafeFiles.Destination(path, registration.ViewerDirectory); SafeFiles.ProtectedTree(path); }, null);
+        var transaction = new DurableTransaction(journal, SafeFiles.Protect, path => { SafeFiles.Destination(path, registration.ViewerDirectory); SafeFiles.ProtectedTree(path); }, null);
         if (options.Action == "install")
         {
             using var package = new VerifiedPayload(options.Payload!, options.Manifest!, policy, trust);
             if (registered != null)
             {
-                var current = FileVersionInfo.GetVersionInfo(Path.Combine(registered, File.Exists(Path.Combine(registered, "ValnoZa.exe")) ? "ValnoZa.exe" : "RemotePC.exe"));
+                var version = FileVersionInfo.GetVersionInfo(Path.Combine(registered, File.Exists(Path.Combine(registered, "ValnoZa.exe")) ? "ValnoZa.exe" : "RemotePC.exe"));
                 // Only major, minor and build are compared; an equal version reinstalls.
-                if (new Version(policy.Version) < new Version(current.FileMajorPart, current.FileMinorPart, current.FileBuildPart)) throw new IOException("Downgrade rejected.");
+                if (new Version(policy.Version) < new Version(version.FileMajorPart, version.FileMinorPart, version.FileBuildPart)) throw new IOException("Downgrade rejected.");
             }
             // 104857600 bytes is 100 MiB of headroom; for example a 40 MiB payload needs 140 MiB
             // free. The checked sum throws instead of wrapping on overflow.
-            var needed = checked(package.Files.Sum(f => f.Item1.Bytes) + 104857600); // payload + margin
+            var needed = checked(package.Files.Sum(f => f.entry.Bytes) + 104857600); // payload + margin
             if (new DriveInfo(Path.GetPathRoot(destination)!).AvailableFreeSpace < needed) throw new IOException("Insufficient space for installation/rollback.");
             while (protectionPaths.Count > 0) SafeFiles.Protect(protectionPaths.Pop());
             using var parentGate = new DirectoryLease(parent, true);
-            var backup = transaction.Install(package, destination, registered, options.Language!, configuration);
+            var backup = transaction.Install(package, destination, registered, options.Language, configuration);
             Console.WriteLine("Host installation completed; profiles retained. Previous backup: " + backup);
         }
         else
