@@ -41,6 +41,7 @@ public sealed class Access : IDisposable
     internal const int ChatTextLimit = 2000, ChatHistoryLimit = 100, ChatPageSize = 10;
     private DateTimeOffset pairingUntil, attemptsWindow, chatHostUntil;
     private int pairAttempts;
+    internal const int PairAttemptLimit = 10;
     private readonly System.Threading.Timer timer;
     private bool enabled;
     private readonly SemaphoreSlim jpegCapture = new(1, 1);
@@ -49,7 +50,7 @@ public sealed class Access : IDisposable
     private long videoGeneration;
     private string? videoEncoderName;
     private readonly Dictionary<string, SIPSorcery.Net.RTCPeerConnection> videoPeers = [];
-    private readonly Dictionary<string, VideoStreamKey> videoQualities = [];
+    private readonly Dictionary<string, VideoStreamKey> videoStreams = [];
     private readonly Dictionary<string, PacedVideoSender> videoSenders = [];
     private readonly Dictionary<VideoStreamKey, VideoPerformance> profilePerformance = [];
     private readonly HashSet<SIPSorcery.Net.RTCPeerConnection> videoConnected = [];
@@ -155,7 +156,7 @@ public sealed class Access : IDisposable
         // Fixed one-minute window shared by all pairing endpoints; the count resets only when a
         // call arrives after the window ends.
         if (clock() >= attemptsWindow) { attemptsWindow = clock().AddMinutes(1); pairAttempts = 0; }
-        if (++pairAttempts > ChatPageSize) throw new AccessException(429, L.T("Prea multe încercări. Așteaptă un minut."));
+        if (++pairAttempts > PairAttemptLimit) throw new AccessException(429, L.T("Prea multe încercări. Așteaptă un minut."));
     }
     private static void ValidateName(string name)
     {
@@ -233,9 +234,9 @@ public sealed class Access : IDisposable
             RequireEnabled(); LimitPairAttempts(); Sweep(); ValidateName(name);
             // Spaces and dashes are stripped and case is folded, so a code typed in groups or
             // lower case still matches.
-            var format = code.Trim().Replace(" ", "").Replace("-", "").ToUpperInvariant();
+            var normalized = code.Trim().Replace(" ", "").Replace("-", "").ToUpperInvariant();
             if (code.Length > 32 || shortCode is null || clock() >= pairingUntil ||
-                !CryptographicOperations.FixedTimeEquals(Convert.FromHexString(Hash(format)), Convert.FromHexString(Hash(shortCode))))
+                !CryptographicOperations.FixedTimeEquals(Convert.FromHexString(Hash(normalized)), Convert.FromHexString(Hash(shortCode))))
             { audit.Write("browser_pairing_denied", null, ip); throw new AccessException(401, L.T("Cod invalid, folosit sau expirat. Generează un cod nou pe gazdă.")); }
             audit.Write("browser_pairing_verified", null, ip);
             return RegisterDevice(name, ip);
@@ -488,13 +489,13 @@ public sealed class Access : IDisposable
         lock (Gate)
         {
             Sweep();
-            var username = controller is not null && sessions.TryGetValue(controller, out var session) ? session.Device.Name : null;
+            var controllerName = controller is not null && sessions.TryGetValue(controller, out var session) ? session.Device.Name : null;
             var devices = storage.State.Devices.Select(d => d.Name + (d.Expires is { } expiry ? L.T(" — până la ") + expiry.LocalDateTime.ToShortDateString() : L.T(" — permanent, până la revocare"))).ToArray();
             var mode = listeners.Any(l => l.Value.Source == RemoteAudioSource.Microphone) ? RemoteAudioSource.Microphone : listeners.Count > 0 ? RemoteAudioSource.Speakers : RemoteAudioSource.None;
             var label = listeners.Count == 0 ? null : string.Join(", ", listeners.Keys.Select(id => sessions[id].Device.Name));
             var details = string.Join("; ", listeners.Select(p => (p.Value.Source == RemoteAudioSource.Microphone ? "MICROFON" : L.T("SUNET PC")) + " → " + sessions[p.Key].Device.Name));
             var authorizedViewers = storage.State.Devices.Select(d => new AuthorizedViewer(d.Id, d.Name, d.Name + (d.Expires is { } expiry ? L.T(" — până la ") + expiry.LocalDateTime.ToShortDateString() : L.T(" — permanent, până la revocare")))).ToArray();
-            return new(enabled, storage.State.Devices.Count, sessions.Count, username, devices, mode, label, details,
+            return new(enabled, storage.State.Devices.Count, sessions.Count, controllerName, devices, mode, label, details,
                 storage.State.AllowRemoteUpdates, authorizedViewers);
         }
     }
@@ -607,7 +608,7 @@ public sealed class Access : IDisposable
 
     public VideoPerformance VideoStats(RemoteSession session)
     {
-        if (!videoQualities.TryGetValue(session.Hash, out var quality)) return new(false, 0, 0, 0, 0, 0, 0, 0, session.VideoError, null, null, null, 0, 0);
+        if (!videoStreams.TryGetValue(session.Hash, out var quality)) return new(false, 0, 0, 0, 0, 0, 0, 0, session.VideoError, null, null, null, 0, 0);
         return (profilePerformance.GetValueOrDefault(quality) ?? new(false, 0, 0, 0, 0, 0, 0, 0, null, null, null, null, 0, 0))
             with { Sender = videoSenders.GetValueOrDefault(session.Hash)?.Read() };
     }
@@ -635,7 +636,7 @@ public sealed class Access : IDisposable
                     && report.Feedback.MediaSSRC == peer.VideoLocalTrack.Ssrc) sender.RequestKeyFrame();
             };
             audit.Write("video_h264_started", session.Device.Id, session.Ip); session.VideoError = null; videoPeers.Add(session.Hash, peer);
-            videoQualities.Add(session.Hash, new(quality, monitor));
+            videoStreams.Add(session.Hash, new(quality, monitor));
             if (!videoLoopRunning)
             { videoLoopRunning = true; videoPump = Task.Factory.StartNew(PumpVideo, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default); }
             return new(answer);
@@ -646,7 +647,7 @@ public sealed class Access : IDisposable
     private void StopVideoPeer(string id)
     {
         if (!videoPeers.Remove(id, out var peer)) return;
-        videoQualities.Remove(id); videoConnected.Remove(peer);
+        videoStreams.Remove(id); videoConnected.Remove(peer);
         if (videoSenders.Remove(id, out var sender)) sender.Dispose();
         Cleanup(() => peer.Close("access ended"), "video_close");
         if (sessions.TryGetValue(id, out var session)) Cleanup(() => audit.Write("video_stopped", session.Device.Id, session.Ip), "video_audit");
@@ -696,7 +697,7 @@ public sealed class Access : IDisposable
                 { if (sessions.TryGetValue(pair.Key, out var session)) session.VideoError = L.T("Trimiterea video s-a întrerupt. Fluxul va fi reconectat."); StopVideoPeer(pair.Key); }
                 capturedGeneration = videoGeneration;
                 ready = enabled ? videoPeers.Where(p => p.Value.connectionState == SIPSorcery.Net.RTCPeerConnectionState.connected)
-                    .GroupBy(p => videoQualities[p.Key]).ToArray() : [];
+                    .GroupBy(p => videoStreams[p.Key]).ToArray() : [];
             }
             // A generation change means every peer was stopped at some point, so encoder state,
             // keyframe bookkeeping and per-stream stats from the old set are discarded; the first
@@ -778,7 +779,7 @@ public sealed class Access : IDisposable
                                 if (videoEncoderName != frame.Encoder) { videoEncoderName = frame.Encoder; audit.Write("video_encoder_" + frame.Encoder); }
                                 // Passes whether the frame holds a NAL unit of type 5 to the
                                 // sender along with the frame.
-                                var contextual = WindowsH264Encoder.HasNal(frame.Data, 5);
+                                var containsIdr = WindowsH264Encoder.HasNal(frame.Data, 5);
                                 foreach (var pair in group)
                                 {
                                     // Skips empty frames and peers that were stopped or replaced
@@ -786,7 +787,7 @@ public sealed class Access : IDisposable
                                     // captured.
                                     if (frame.Data.Length == 0 || !videoPeers.TryGetValue(pair.Key, out var current) || !ReferenceEquals(current, pair.Value)) continue;
                                     if (videoSenders.TryGetValue(pair.Key, out var sender))
-                                        sender.Submit(frame.Data, (uint)(90000 / VideoProfile.For(quality.Quality).Fps), contextual);
+                                        sender.Submit(frame.Data, (uint)(90000 / VideoProfile.For(quality.Quality).Fps), containsIdr);
                                 }
                                 var now = Stopwatch.GetTimestamp();
                                 var interval = lastCapture.GetValueOrDefault(quality);
@@ -817,7 +818,7 @@ public sealed class Access : IDisposable
                             // generation is unchanged; otherwise those peers were already replaced
                             // and must not be torn down.
                             if (videoGeneration == capturedGeneration && !retry)
-                                foreach (var id in videoQualities.Where(p => p.Value == quality).Select(p => p.Key).ToArray())
+                                foreach (var id in videoStreams.Where(p => p.Value == quality).Select(p => p.Key).ToArray())
                                 { if (sessions.TryGetValue(id, out var session)) session.VideoError = code; StopVideoPeer(id); }
                         }
                         if (retry)

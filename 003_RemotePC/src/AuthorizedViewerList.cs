@@ -7,7 +7,7 @@ static class AuthorizedViewerList
 {
     internal static void Refresh(ListBox list,LocalSnapshot snapshot){
         AuthorizedViewer[] viewers=snapshot.Viewers??Array.Empty<AuthorizedViewer>();
-        if(list.Items.Cast<object>().SequenceEqual(viewers.Cast<object>()))
+        if(list.Items.Cast<object>().SequenceEqual(viewers))
             return;
         string? selected=(list.SelectedItem as AuthorizedViewer)?.Id;
         list.BeginUpdate();

@@ -1,2 +1,28 @@
-// X509Certificate2 key extensions (GetRSAPrivateKey) live here; Program.cs calls them without a using.
+global using System;
+global using System.Buffers;
+global using System.Buffers.Binary;
+global using System.Collections.Generic;
+global using System.Diagnostics;
+global using System.Diagnostics.CodeAnalysis;
+global using System.Globalization;
+global using System.IO;
+global using System.Linq;
+global using System.Net;
+global using System.Net.Http;
+global using System.Net.Http.Headers;
+global using System.Net.NetworkInformation;
+global using System.Net.Sockets;
+global using System.Net.WebSockets;
+global using System.Runtime;
+global using System.Runtime.InteropServices;
+global using System.Security.Cryptography;
+global using System.Security.Principal;
+global using System.Text;
+global using System.Text.Json;
+global using System.Text.RegularExpressions;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using System.Xml;
+global using System.Xml.Linq;
+// X509Certificate2 key extensions (GetRSAPrivateKey) live here; CertificateIdentity.cs calls them without a using.
 global using System.Security.Cryptography.X509Certificates;

@@ -13,7 +13,7 @@ internal sealed record HostBackupPreview(string ComputerName,
 
 internal static class HostBackupData
 {
-    private const int MaxStateBytes = 8_388_608;
+    internal const int MaxStateBytes = 8_388_608;
 
     internal static HostBackupPreview Validate(HostArchive value)
     {

@@ -24,7 +24,7 @@ internal static class HostRestoreTransaction
             var value = JsonSerializer.Deserialize<Journal>(plain)
                 ?? throw new InvalidDataException(
                     L.T("Jurnalul restaurării este invalid."));
-            if (value.Previous is { Length: < 1 or > 8_388_608 })
+            if (value.Previous is { Length: < 1 or > HostBackupData.MaxStateBytes })
                 throw new InvalidDataException(
                     L.T("Jurnalul restaurării este invalid."));
             // The host is stopped before the old file is written back, and restarted only if it
@@ -78,7 +78,7 @@ internal static class HostRestoreTransaction
                 throw new IOException(L.T("Datele s-au schimbat în timpul " +
                     "opririi. Restaurarea a fost anulată."));
             Write(SafeFiles.Read(Path.Combine(directory, "identity.dpapi"),
-                8_388_608));
+                HostBackupData.MaxStateBytes));
             SafeFiles.Write(Path.Combine(directory, "identity.dpapi"),
                 protectedState);
             replaced = true;

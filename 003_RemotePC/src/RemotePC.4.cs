@@ -14,7 +14,7 @@ namespace RemotePC {
 	sealed record ViewerUpdateState(string Phase,string Version,string Message);
 	static class ViewerUpdateInstaller {
 		internal const string MutexName=@"Global\RemotePC-ViewerUpdateTransaction";
-		internal static string InstallDirectory=>InstallLocations.Get(admin:true);
+		internal static string InstallDirectory=>InstallLocations.Get(viewer:true);
 		internal static string Root=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ValnoZa Viewer Updates");
 		internal static string Job(string id)=>Guid.TryParseExact(id,"N",out _)?Path.Combine(Root,id):throw new ArgumentException(L.T("Identificator de actualizare invalid."));
 		internal static bool IsInstalledViewer=>Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).Equals(InstallDirectory,StringComparison.OrdinalIgnoreCase);

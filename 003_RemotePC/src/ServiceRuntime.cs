@@ -4,7 +4,7 @@ namespace RemotePC;
 /// The Windows service "RemotePCHost" (started as "ValnoZa.exe --service", running as LocalSystem).
 /// Its data folder is the one the Host setup creates and migrates from ProgramData\RemotePC-Service.
 /// </summary>
-internal static partial class ServiceRuntime
+internal static class ServiceRuntime
 {
     internal static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ValnoZa-Service");
 

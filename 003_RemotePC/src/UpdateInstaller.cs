@@ -36,7 +36,7 @@ internal static class UpdateInstaller
             input.CopyTo(output);
         }
     }
-    static void InstallerAcl(string directory)
+    static void ApplyInstallerAcl(string directory)
     {
         var acl = new DirectorySecurity();
         // Drops inherited rules so the candidate folder gets only the rights below: full control
@@ -118,7 +118,7 @@ internal static class UpdateInstaller
             // Leftover candidate or backup folders for this id mean an earlier attempt stopped
             // partway; applying over them would mix two states.
             if(Directory.Exists(candidate)||Directory.Exists(backup))throw new IOException(L.T("O pregătire anterioară necesită recuperare."));
-            Directory.CreateDirectory(candidate);InstallerAcl(candidate);CopyTree(Path.Combine(job,"payload"),candidate);
+            Directory.CreateDirectory(candidate);ApplyInstallerAcl(candidate);CopyTree(Path.Combine(job,"payload"),candidate);
             // Verified again after the copy, so the staged bytes are checked and not only the
             // payload they came from.
             UpdatePackage.VerifyDirectory(candidate);

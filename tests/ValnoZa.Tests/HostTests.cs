@@ -141,7 +141,7 @@ public sealed class HostTests : IAsyncLifetime
         // The challenge is bound to the address it was asked from, and can be answered once.
         Assert.Equal(401, Assert.Throws<AccessException>(() => access.FinishShortPairing(new(challenge.Id, "02", "00"), "127.0.0.2")).Status);
         Assert.Equal(401, Assert.Throws<AccessException>(() => access.FinishShortPairing(new(challenge.Id, "02", "00"), "127.0.0.1")).Status);
-        for (var attempt = 4; attempt <= Access.ChatPageSize; attempt++) access.StartShortPairing("Viewer", "127.0.0.1");
+        for (var attempt = 4; attempt <= Access.PairAttemptLimit; attempt++) access.StartShortPairing("Viewer", "127.0.0.1");
         Assert.Equal(429, Assert.Throws<AccessException>(() => access.StartShortPairing("Viewer", "127.0.0.1")).Status);
     }
 

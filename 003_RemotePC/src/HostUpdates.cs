@@ -304,13 +304,13 @@ namespace RemotePC
         /// Asks before any package leaves this Viewer; the host must already let enrolled Viewers send
         /// signed updates, and the install itself is confirmed again once the host has verified it.
         /// </summary>
-        private static Task<bool> ConfirmClientMemberUpdate(HostUpdateWindow owner) => Task.FromResult(MessageBox.Show(owner, L.F($"Trimiți pachetul către {owner.hostName}?\n\nGazda trebuie să permită deja actualizări semnate din Viewerele înrolate (Administrare). Înrolările se păstrează; instalarea se confirmă separat după verificare."), L.T("Actualizare gazdă"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
+        private static Task<bool> ConfirmSendPackage(HostUpdateWindow owner) => Task.FromResult(MessageBox.Show(owner, L.F($"Trimiți pachetul către {owner.hostName}?\n\nGazda trebuie să permită deja actualizări semnate din Viewerele înrolate (Administrare). Înrolările se păstrează; instalarea se confirmă separat după verificare."), L.T("Actualizare gazdă"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         private static string PhaseText(string phase) => phase switch { "uploading" => "transfer", "verifying" => "verificare", "ready" => L.T("pregătită"), "installing" => "instalare", "succeeded" => L.T("reușită"), "rolled_back" => L.T("revenire la versiunea anterioară"), "failed" => L.T("eșuată"), "cancelled" => L.T("anulată"), _ => L.T("în curs") };
         private async Task Upload()
         {
             if (running) return;
             using var dialog = new OpenFileDialog { Title = L.T("Pachetul signed ValnoZa"), Filter = L.T("Pachet ValnoZa (*.zip)|*.zip"), CheckFileExists = true };
-            if (dialog.ShowDialog(this) != DialogResult.OK || !await ConfirmClientMemberUpdate(this)) return;
+            if (dialog.ShowDialog(this) != DialogResult.OK || !await ConfirmSendPackage(this)) return;
             try
             {
                 running = true;
@@ -367,7 +367,7 @@ namespace RemotePC
                     // committed is set before closing so FormClosed does not send a cancel for a
                     // job that is already installing.
                     committed = true;
-                    // The connection is the camera window's own; it stays open so that window reconnects after the install.
+                    // The connection is the remote view window's own; it stays open so that window reconnects after the install.
                     Close();
                     return;
                 }
