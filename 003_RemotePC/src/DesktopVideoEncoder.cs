@@ -39,12 +39,12 @@ internal sealed class DesktopVideoEncoder:IDisposable {
                 // 18,000,000.
                 candidate.SetBitrate(bitrate,null,null,bitrate*3L/2);
                 candidate.SetThreadCount(2);
-                var data2=candidate.EncodeVideo(bitmap.Width,bitmap.Height,pixels,VideoPixelFormatsEnum.Bgr,VideoCodecsEnum.H264);
-                if(data2 is null||data2.Length<=0||data2.Length>2_000_000)throw new InvalidOperationException(L.T("Niciun encoder H.264 disponibil."));
+                var firstFrame=candidate.EncodeVideo(bitmap.Width,bitmap.Height,pixels,VideoPixelFormatsEnum.Bgr,VideoCodecsEnum.H264);
+                if(firstFrame is null||firstFrame.Length<=0||firstFrame.Length>2_000_000)throw new InvalidOperationException(L.T("Niciun encoder H.264 disponibil."));
                 // The candidate is kept only after its first frame succeeds. On failure it is
                 // disposed, and the next call retries from scratch.
                 encoder=candidate;
-                return new EncodedDesktop(data2,bitmap.Width,bitmap.Height,"libopenh264");
+                return new EncodedDesktop(firstFrame,bitmap.Width,bitmap.Height,"libopenh264");
             }catch{candidate.Dispose();throw;}
         }
         // The first frame of a new encoder returns earlier without this, so keyFrame only forces a

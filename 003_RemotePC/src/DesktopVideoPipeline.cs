@@ -1,167 +1,72 @@
+using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace RemotePC;
 
-internal interface IVideoScreenCapture : IDisposable
+public readonly record struct VideoStreamKey(
+    ImageQuality Quality,
+    string Monitor
+);
+
+internal sealed class DesktopVideoPipeline : IDisposable
 {
-    Bitmap Capture(Rectangle bounds);
-    bool CursorIncluded => false;
-}
-
-/// <summary>
-/// Carries the last copied frame so the caller can still send it.
-/// </summary>
-internal sealed class IdleDesktopException(Bitmap image) : TimeoutException("DXGI desktop idle")
-{
-    internal Bitmap Image { get; } = image;
-}
-
-internal sealed partial class DxgiDesktopCapture : IVideoScreenCapture
-{
-    private ID3D11Device? device;
-    private ID3D11DeviceContext? context;
-    private IDXGIOutputDuplication? duplication;
-    private ID3D11Texture2D? staging;
-    private Bitmap? bitmap;
-    private nint monitor;
-    private Rectangle bounds;
-    private bool hasFrame, waitedForFirstFrame;
-    private long lastDesktopUpdate;
-
-    internal long DesktopUpdates { get; private set; }
-    public bool CursorIncluded { get; private set; }
-
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromPoint(Point point, uint flags);
-
-    public Bitmap Capture(Rectangle requested)
-    {
-        // Flag 1 picks the nearest monitor. A change of area or monitor rebuilds the duplication.
-        nint handle = MonitorFromPoint(requested.Location, 1);
-        if (duplication is null || requested != bounds || handle != monitor)
-        {
-            Initialize(requested, handle);
-        }
-
-        // Only the first attempt after a rebuild waits up to 50 ms. Later calls poll without
-        // blocking.
-        SharpGen.Runtime.Result result = duplication!.AcquireNextFrame(
-            hasFrame || waitedForFirstFrame ? 0u : 50u, out OutduplFrameInfo frameInfo, out IDXGIResource? resource);
-        waitedForFirstFrame = true;
-        if (result == Vortice.DXGI.ResultCode.WaitTimeout)
-        {
-            resource?.Dispose();
-            // Within 500 ms of the last real update, the cached frame is returned. After that,
-            // idle is signalled. If no frame has arrived yet, a plain timeout is thrown.
-            if (hasFrame && Environment.TickCount64 - lastDesktopUpdate < 500)
-            {
-                return bitmap!;
-            }
-            if (hasFrame)
-            {
-                throw new IdleDesktopException(bitmap!);
-            }
-            throw new TimeoutException("DXGI first frame unavailable");
-        }
-        if (result.Failure)
-        {
-            resource?.Dispose();
-            result.CheckError();
-        }
-
-        try
-        {
-            using (resource)
-            {
-                // Zero means the pointer did not change in this frame, so the previous value is
-                // kept.
-                if (frameInfo.LastMouseUpdateTime != 0)
-                {
-                    CursorIncluded = !frameInfo.PointerPosition.Visible;
-                }
-                // A frame that only moves the pointer is not copied. It counts toward the 500 ms
-                // idle limit.
-                if (!hasFrame || frameInfo.LastPresentTime != 0)
-                {
-                    using ID3D11Texture2D texture = resource!.QueryInterface<ID3D11Texture2D>();
-                    // The acquired texture is copied into the staging texture, which is the one
-                    // mapped for CPU reads.
-                    context!.CopyResource(staging!, texture);
-                    context.Map(staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out MappedSubresource mapped).CheckError();
-                    try
-                    {
-                        CopyRows(bitmap!, mapped.DataPointer, checked((int)mapped.RowPitch));
-                    }
-                    finally
-                    {
-                        context.Unmap(staging!, 0);
-                    }
-                    hasFrame = true;
-                    DesktopUpdates++;
-                    lastDesktopUpdate = Environment.TickCount64;
-                }
-                else if (Environment.TickCount64 - lastDesktopUpdate >= 500)
-                {
-                    throw new IdleDesktopException(bitmap!);
-                }
-            }
-        }
-        finally
-        {
-            // Runs after every successful acquire, including the idle throw, so the next
-            // AcquireNextFrame can get a frame.
-            duplication.ReleaseFrame().CheckError();
-        }
-        return bitmap!;
-    }
-
+    private readonly VideoCaptureBuffer sourceBuffer = new();
     /// <summary>
-    /// Copies width*4 bytes per row and skips the padding. With width 1000 and a pitch of 4096, the
-    /// last 96 bytes of each row are skipped.
+    /// One encoder and one scale buffer per quality. They are created on first use and reused, so
+    /// encoder state carries over between calls.
     /// </summary>
-    internal static unsafe void CopyRows(Bitmap destination, nint source, int rowPitch)
+    private readonly Dictionary<ImageQuality, (DesktopVideoEncoder Encoder, VideoCaptureBuffer Buffer)> encoders = [];
+    private bool useFastScaling;
+
+    public DesktopVideoPipeline(bool useFastScaling = true) => this.useFastScaling = useFastScaling;
+
+    internal VideoCaptureResult[] Capture(Size size, Action<Graphics> capture, VideoCaptureRequest[] requests) =>
+        Capture(() => sourceBuffer.Capture(size, capture, new(size.Width, size.Height, 90, 0)), requests);
+
+    internal VideoCaptureResult[] Capture(Func<Bitmap> capture, VideoCaptureRequest[] requests, Func<Bitmap, IDisposable>? overlay = null)
     {
-        int rowBytes = checked(destination.Width * 4);
-        if (source == 0 || rowPitch < rowBytes || destination.PixelFormat != PixelFormat.Format32bppArgb)
+        // Takes 1 to 5 requests, each with a different quality.
+        if (requests.Length is < 1 or > 5 || requests.Select(r=>r.Quality).Distinct().Count()!=requests.Length) throw new ArgumentException(L.T("Profiluri video invalide."));
+        // Every profile is looked up before capturing, so a failing lookup stops the call before a
+        // frame is taken.
+        foreach (VideoCaptureRequest r in requests) VideoProfile.For(r.Quality);
+        long captureStart = Stopwatch.GetTimestamp();
+        Bitmap source = capture();
+        using IDisposable? overlayScope = overlay?.Invoke(source);
+        long captured = Stopwatch.GetTimestamp();
+        List<VideoCaptureResult> results = [];
+        foreach (VideoCaptureRequest request in requests)
         {
-            throw new ArgumentException("Invalid desktop surface");
-        }
-        BitmapData data = destination.LockBits(new(Point.Empty, destination.Size), ImageLockMode.WriteOnly,
-            PixelFormat.Format32bppArgb);
-        try
-        {
-            for (int row = 0; row < destination.Height; row++)
+            VideoProfile profile = VideoProfile.For(request.Quality);
+            if (!encoders.TryGetValue(request.Quality, out var item))
             {
-                // The nint casts keep row offsets from overflowing int on large surfaces.
-                Buffer.MemoryCopy((void*)(source + (nint)row * rowPitch), (void*)(data.Scan0 + (nint)row * data.Stride),
-                    Math.Abs(data.Stride), rowBytes);
+                item = (new(profile.Bitrate), new());
+                encoders.Add(request.Quality, item);
             }
+            long scaleStart = Stopwatch.GetTimestamp();
+            Bitmap scaled = item.Buffer.Scale(source, profile.SizeLimit, useFastScaling);
+            long scaleEnd = Stopwatch.GetTimestamp();
+            EncodedDesktop encoded = item.Encoder.Encode(scaled, request.KeyFrame);
+            // CaptureMs is the shared grab time plus this profile's scaling time. An 8 ms grab and
+            // 3 ms of scaling give 11.
+            results.Add(new(request.Quality, encoded with
+            {
+                CaptureMs = Stopwatch.GetElapsedTime(captureStart, captured).TotalMilliseconds +
+                    Stopwatch.GetElapsedTime(scaleStart, scaleEnd).TotalMilliseconds,
+                EncodeMs = Stopwatch.GetElapsedTime(scaleEnd).TotalMilliseconds
+            }));
         }
-        finally
-        {
-            destination.UnlockBits(data);
-        }
+        return [.. results];
     }
 
     public void Dispose()
     {
-        // Because duplication becomes null, a later Capture rebuilds everything.
-        hasFrame = false;
-        waitedForFirstFrame = false;
-        CursorIncluded = false;
-        bitmap?.Dispose();
-        bitmap = null;
-        staging?.Dispose();
-        staging = null;
-        duplication?.Dispose();
-        duplication = null;
-        context?.Dispose();
-        context = null;
-        device?.Dispose();
-        device = null;
+        foreach (var item in encoders.Values)
+        {
+            item.Encoder.Dispose();
+            item.Buffer.Dispose();
+        }
+        encoders.Clear();
+        sourceBuffer.Dispose();
     }
 }

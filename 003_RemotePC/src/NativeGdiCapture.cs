@@ -72,11 +72,11 @@ internal sealed class NativeGdiCapture : IDisposable
 			// SelectObject reports failure either as zero or as -1 (HGDI_ERROR), so both are
 			// rejected.
 			if (oldObject == nint.Zero || oldObject == new nint(-1)) throw new Win32Exception();
-			long fillEnded = Stopwatch.GetTimestamp();
-			setup = Stopwatch.GetElapsedTime(started, fillEnded).TotalMilliseconds;
+			long setupEnded = Stopwatch.GetTimestamp();
+			setup = Stopwatch.GetElapsedTime(started, setupEnded).TotalMilliseconds;
 			// rop 0x00CC0020 | CAPTUREBLT copies screen content including layered windows.
 			if (!BitBlt(memory, 0, 0, size.Width, size.Height, screen, bounds.X, bounds.Y, 0x00CC0020 | 0x40000000) || !GdiFlush()) throw new Win32Exception();
-			long copyEnded = Stopwatch.GetTimestamp(); copy = Stopwatch.GetElapsedTime(fillEnded, copyEnded).TotalMilliseconds;
+			long copyEnded = Stopwatch.GetTimestamp(); copy = Stopwatch.GetElapsedTime(setupEnded, copyEnded).TotalMilliseconds;
 			if (deviceBitmap)
 			{
 				// The device bitmap is deselected before GetDIBits, since it reads a bitmap that

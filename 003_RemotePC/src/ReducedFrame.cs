@@ -14,7 +14,7 @@ internal sealed class ReducedFrame : IDisposable
     /// <summary>
     /// One permit shared by every instance, so only one scale runs at a time across all viewers.
     /// </summary>
-    private static readonly SemaphoreSlim processors = new(1, 1);
+    private static readonly SemaphoreSlim scaleGate = new(1, 1);
     private Bitmap? output;
     /// <summary>
     /// Source pixel range covered by one target pixel. Weights are in units where a whole source
@@ -38,9 +38,9 @@ internal sealed class ReducedFrame : IDisposable
         // and size returns without waiting.
         if (version == frameVersion && sourceSize == source.Size && output is { } cached &&
             cached.Size == size) return output;
-        processors.Wait();
+        scaleGate.Wait();
         try { return ScaleCore(source, size, frameVersion); }
-        finally { processors.Release(); }
+        finally { scaleGate.Release(); }
     }
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     private unsafe Bitmap? ScaleCore(Bitmap source, Size size, long frameVersion)

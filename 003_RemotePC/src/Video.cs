@@ -69,13 +69,13 @@ internal static class VideoPeer
         {
             if (line.StartsWith("a=candidate:", StringComparison.Ordinal))
             {
-                var p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // A candidate line splits as foundation, component, transport, priority, address,
                 // port, type keyword and type, so fewer than 8 fields cannot be a full candidate;
                 // the address must match the given string exactly, and ports below 1024 are
                 // dropped.
-                if (p.Length < 8 || !p[2].Equals("udp", StringComparison.OrdinalIgnoreCase) ||
-                    p[4] != ip || !int.TryParse(p[5], out int port) || port is < 1024 or > 65535)
+                if (fields.Length < 8 || !fields[2].Equals("udp", StringComparison.OrdinalIgnoreCase) ||
+                    fields[4] != ip || !int.TryParse(fields[5], out int port) || port is < 1024 or > 65535)
                     continue;
                 remote++;
             }
@@ -121,7 +121,7 @@ internal sealed class VideoReceiver : IDisposable
 
     internal VideoReceiveSample ReadDiagnostics() => new(Interlocked.Read(ref receivedFrames),
         Interlocked.Read(ref receivedBytes), Interlocked.Read(ref decodedFrames), Interlocked.Read(ref decodeErrors),
-        LastFrameAt == 0 ? -1 : unchecked((long)(Environment.TickCount64 - LastFrameAt)), decodeTiming.Read(),
+        LastFrameAt == 0 ? -1 : unchecked(Environment.TickCount64 - LastFrameAt), decodeTiming.Read(),
         Peer.VideoRtcpSession?.PacketsReceivedCount,
         Interlocked.Read(ref reportedLostPackets) is var lost && lost != long.MinValue ? lost : null,
         decodeQueue.Read(), receiveBufferBytes, recovery.Requests, integrity.Read());
@@ -135,8 +135,7 @@ internal sealed class VideoReceiver : IDisposable
         Peer = VideoPeer.Create(sending: false, bind, ultrawide: quality is ImageQuality.Ultrawide or ImageQuality.Triple);
         // Enlarge the RTP socket's receive buffer so keyframe bursts are not
         // dropped before they are read.
-        var rtpChannel = Peer.GetRtpChannel();
-        var rtpSocket = rtpChannel.RtpSocket;
+        var rtpSocket = Peer.GetRtpChannel().RtpSocket;
         // Math.Max never shrinks a larger OS default; if the OS refuses the size the existing
         // buffer is kept, and the value actually granted is read back for diagnostics.
         try { rtpSocket.ReceiveBufferSize = Math.Max(rtpSocket.ReceiveBufferSize, 4 * 1024 * 1024); }
@@ -217,7 +216,7 @@ internal sealed class VideoReceiver : IDisposable
                 var frame = new Bitmap(raw.Width, raw.Height, PixelFormat.Format24bppRgb);
                 try
                 {
-                var data = frame.LockBits(new(Point.Empty, frame.Size), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                var bits = frame.LockBits(new(Point.Empty, frame.Size), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                 try
                 {
                     var rowBytes = checked(raw.Width * 3);
@@ -226,10 +225,10 @@ internal sealed class VideoReceiver : IDisposable
                     // The single bulk copy is only valid when both buffers are packed BGR with no
                     // row padding; any padding, negative stride or RGB order takes the per-row
                     // path.
-                    if (raw.PixelFormat == VideoPixelFormatsEnum.Bgr && raw.Stride == rowBytes && data.Stride == rowBytes)
+                    if (raw.PixelFormat == VideoPixelFormatsEnum.Bgr && raw.Stride == rowBytes && bits.Stride == rowBytes)
                     {
                         var byteCount = checked(rowBytes * raw.Height);
-                        unsafe { System.Buffer.MemoryCopy((void*)raw.Sample, (void*)data.Scan0, byteCount, byteCount); }
+                        unsafe { System.Buffer.MemoryCopy((void*)raw.Sample, (void*)bits.Scan0, byteCount, byteCount); }
                     }
                     else
                     {
@@ -239,7 +238,7 @@ internal sealed class VideoReceiver : IDisposable
                         unsafe
                         {
                             var source = new ReadOnlySpan<byte>((void*)(raw.Sample + row * raw.Stride), rowBytes);
-                            var pixelRow = new Span<byte>((void*)(data.Scan0 + row * data.Stride), rowBytes);
+                            var pixelRow = new Span<byte>((void*)(bits.Scan0 + row * bits.Stride), rowBytes);
                             source.CopyTo(pixelRow);
                             // GDI stores 24bpp pixels as BGR; swap red and blue for RGB frames.
                             if (raw.PixelFormat == VideoPixelFormatsEnum.Rgb)
@@ -254,7 +253,7 @@ internal sealed class VideoReceiver : IDisposable
                     }
                     }
                 }
-                finally { frame.UnlockBits(data); }
+                finally { frame.UnlockBits(bits); }
                 // Taking the gate around publish keeps Dispose from running between the disposed
                 // check and the store, so a frame can never be stored after teardown has released
                 // latest.

@@ -168,18 +168,18 @@ internal sealed class VideoFrameIntegrity : IDisposable
                 if (selected is { } current && unchecked((int)(item.Key - current.Key)) >= 0) continue;
                 selected = item;
             }
-            if (selected is { } ready)
+            if (selected is { } chosen)
             {
-                Frame frame = ready.Value;
+                Frame frame = chosen.Value;
                 frame.Complete(out ushort first);
                 // A refresh frame that skips ahead is accepted but still counted as a
                 // discontinuity.
                 if (!waitingReference && first != nextSequence) Recover("rtp_gap");
                 waitingReference = false;
                 haveTimestamp = true;
-                lastTimestamp = ready.Key;
+                lastTimestamp = chosen.Key;
                 nextSequence = (ushort)(frame.Marker!.Value + 1);
-                Remove(ready.Key);
+                Remove(chosen.Key);
                 deliver(frame.Data, frame.Refresh);
                 // Anything at or before the delivered timestamp can no longer be delivered in
                 // order.
