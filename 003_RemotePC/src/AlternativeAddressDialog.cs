@@ -18,22 +18,22 @@ sealed class AlternativeAddressDialog:Form
     MinimizeBox=false;
     StartPosition=FormStartPosition.CenterParent;
     var layout=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(16),ColumnCount=1,RowCount=9};
-    void label(string text)=>layout.Controls.Add(new Label{Text=text,AutoSize=true,Margin=new Padding(0,4,0,4)});
+    void AddCaption(string text)=>layout.Controls.Add(new Label{Text=text,AutoSize=true,Margin=new Padding(0,4,0,4)});
     layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-    label(L.T("IP-ul / numele gazdei, local sau NetBird:"));
+    AddCaption(L.T("IP-ul / numele gazdei, local sau NetBird:"));
     var address=new TextBox{Name="AlternativeAddress",Dock=DockStyle.Fill,MaxLength=255,PlaceholderText=L.T("")};
     layout.Controls.Add(address);
-    label(L.T("Nume în lista ta:"));
+    AddCaption(L.T("Nume în lista ta:"));
     var name=new TextBox{Name="AlternativeName",Text=original.Name,Dock=DockStyle.Fill,MaxLength=80};
     layout.Controls.Add(name);
-    label("Grup:");
+    AddCaption("Grup:");
     var group=new ComboBox{Name="AlternativeGroup",Dock=DockStyle.Fill,DropDownStyle=ComboBoxStyle.DropDownList,DisplayMember="Name"};
     group.Items.Add(new PcGroup("",L.T("Fără grup"),false));
     foreach(var g in groups)
       group.Items.Add(g);
     group.SelectedItem=group.Items.Cast<PcGroup>().FirstOrDefault(g=>g.Id==selectedGroup)??group.Items[0];
     layout.Controls.Add(group);
-    label(L.T("Se păstrează autorizarea și se verifică aceeași gazdă.\nNu este necesar un cod nou de înrolare."));
+    AddCaption(L.T("Se păstrează autorizarea și se verifică aceeași gazdă.\nNu este necesar un cod nou de înrolare."));
     var error=new Label{Name="AlternativeError",AutoSize=true,ForeColor=Color.Firebrick,MaximumSize=new Size(480,0)};
     layout.Controls.Add(error);
     var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,FlowDirection=FlowDirection.RightToLeft};

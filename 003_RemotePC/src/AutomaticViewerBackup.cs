@@ -21,7 +21,7 @@ internal sealed class AutomaticViewerBackup
         configPath = Path.Combine(profileDirectory, "automatic-backup.dpapi"); pendingDirectory = Path.Combine(profileDirectory, "automatic-backup-pending");
         try {
             if (!File.Exists(configPath)) return;
-            var protectedData = SafeFiles.Read(configPath, 1 << 18); var plain = Dpapi.Transform(protectedData, false);
+            var plain = Dpapi.Transform(SafeFiles.Read(configPath, 1 << 18), false);
             try {
                 state = JsonSerializer.Deserialize<AutomaticBackupState>(plain) ?? throw new InvalidDataException();
                 Validate(state);
@@ -98,7 +98,7 @@ internal sealed class AutomaticViewerBackup
             var snapshotState = state; if (snapshotState is null || !snapshotState.Enabled) return false;
             current = snapshotState;
             if (File.Exists(Pending(current))) {
-                sealed_ = SafeFiles.Read(Pending(current), 1 << 23);
+                sealed_ = SafeFiles.Read(Pending(current), PortableBackup.MaximumBytes);
                 snapshotHash = ContentHash(PortableBackup.Open<ViewerArchive>(sealed_, current.Password, BackupKind.Viewer));
             }
         } finally { local.Release(); }
@@ -118,7 +118,7 @@ internal sealed class AutomaticViewerBackup
             // WriteThrough with Flush(true) pushes the bytes to the device before the read-back
             // check.
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 16, FileOptions.WriteThrough)) { stream.Write(sealed_); stream.Flush(true); }
-            var verifyBytes = SafeFiles.Read(temp, 1 << 23);
+            var verifyBytes = SafeFiles.Read(temp, PortableBackup.MaximumBytes);
             // The file is read back and opened with the password before the rename, so a truncated
             // or altered copy never takes the final name.
             if (!verifyBytes.SequenceEqual(sealed_) || ContentHash(PortableBackup.Open<ViewerArchive>(verifyBytes, current.Password, BackupKind.Viewer)) != snapshotHash)
@@ -133,7 +133,7 @@ internal sealed class AutomaticViewerBackup
             var now = state; if (now is null || now.StreamId != current.StreamId) return false;
             Save(now with { LastContentHash = snapshotHash, LastSuccess = DateTimeOffset.UtcNow, History = [.. now.History, record] });
             // Only the copy that was committed and verified is consumed; a later edit remains pending.
-            if (File.Exists(Pending(current)) && SafeFiles.Read(Pending(current), 1 << 23).SequenceEqual(sealed_)) File.Delete(Pending(current));
+            if (File.Exists(Pending(current)) && SafeFiles.Read(Pending(current), PortableBackup.MaximumBytes).SequenceEqual(sealed_)) File.Delete(Pending(current));
             NeedsAttention = false; retryAfter = default; status = L.F($"Backup automat: ultima copie {state!.LastSuccess!.Value.LocalDateTime:g}.");
         } finally { local.Release(); }
         await Prune(current.StreamId, directory);

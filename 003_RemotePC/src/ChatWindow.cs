@@ -1,4 +1,3 @@
-using Hosting = System.Windows.Forms.DockStyle;
 
 namespace RemotePC;
 
@@ -43,7 +42,7 @@ internal sealed class ChatWindow : Form
             Name = "ChatHistory",
             ReadOnly = true,
             DetectUrls = false,
-            Dock = Hosting.Fill,
+            Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.None,
             BackColor = Color.White,
         };
@@ -51,23 +50,23 @@ internal sealed class ChatWindow : Form
         {
             Name = "ChatDraft",
             Multiline = true,
-            MaxLength = 2000,
-            Dock = Hosting.Fill,
+            MaxLength = Access.ChatTextLimit,
+            Dock = DockStyle.Fill,
             ScrollBars = ScrollBars.Vertical,
             AcceptsReturn = true,
         };
-        send = new GlassButton { Name = "ChatSend", Text = L.T("Trimite"), Dock = Hosting.Right, Width = 100 };
+        send = new GlassButton { Name = "ChatSend", Text = L.T("Trimite"), Dock = DockStyle.Right, Width = 100 };
         status = new Label
         {
             Name = "ChatStatus",
-            Dock = Hosting.Top,
+            Dock = DockStyle.Top,
             Height = 46,
             AutoEllipsis = true,
             Padding = new Padding(6),
         };
         error = new Label
         {
-            Dock = Hosting.Bottom,
+            Dock = DockStyle.Bottom,
             Height = 40,
             ForeColor = Color.Firebrick,
             AutoEllipsis = true,
@@ -77,17 +76,17 @@ internal sealed class ChatWindow : Form
         Conversations = new ComboBox
         {
             Name = "ChatConversations",
-            Dock = Hosting.Top,
+            Dock = DockStyle.Top,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Visible = false,
         };
 
-        var composer = new Panel { Dock = Hosting.Bottom, Height = 92, Padding = new Padding(0, 6, 0, 0) };
+        var composer = new Panel { Dock = DockStyle.Bottom, Height = 92, Padding = new Padding(0, 6, 0, 0) };
         composer.Controls.Add(draft);
         composer.Controls.Add(send);
         var hint = new Label
         {
-            Dock = Hosting.Bottom,
+            Dock = DockStyle.Bottom,
             Height = 80,
             Text = L.T("Enter: trimite • Shift+Enter: rând nou • maximum 2000 de caractere\nIstoric temporar: ultimele 100 de mesaje; se șterge la oprirea accesului sau a serviciului."),
             Padding = new Padding(2, 5, 2, 0),
@@ -124,12 +123,12 @@ internal sealed class ChatWindow : Form
         send.Enabled = available && !busy;
     }
 
-    internal void Display(IReadOnlyList<ChatMessage> messages, string peer, bool host)
+    internal void Display(IReadOnlyList<ChatMessage> messages, string peer, bool localIsHost)
     {
         var sb = new System.Text.StringBuilder();
         foreach (var m in messages)
             sb.Append(m.At.LocalDateTime.ToString("HH:mm:ss")).Append("  ")
-              .Append(m.FromHost == host ? L.T("Eu") : peer).AppendLine().AppendLine(m.Text).AppendLine();
+              .Append(m.FromHost == localIsHost ? L.T("Eu") : peer).AppendLine().AppendLine(m.Text).AppendLine();
         var next = sb.ToString();
         // Unchanged text is not reassigned, so a repeated batch leaves the reader's selection and
         // scroll alone.
@@ -235,8 +234,8 @@ internal sealed class ChatBuffer
             Cursor = m.Sequence;
         }
         // Oldest messages are dropped first; 130 retained leaves the last 100.
-        if (Messages.Count > 100)
-            Messages.RemoveRange(0, Messages.Count - 100);
+        if (Messages.Count > Access.ChatHistoryLimit)
+            Messages.RemoveRange(0, Messages.Count - Access.ChatHistoryLimit);
     }
 
     internal List<ChatMessage> Messages { get; } = [];

@@ -6,7 +6,7 @@ using Timer = System.Windows.Forms.Timer;
 
 /// <summary>
 /// The Viewer's main window: the saved PCs by group and order, enrolment with the 8-character code,
-/// one camera thread per open PC, backups, list transfer and updates. The constructor only reads
+/// one viewer window thread per open PC, backups, list transfer and updates. The constructor only reads
 /// the profile folder (a missing one is an empty list); checks and backup uploads start on Shown.
 /// </summary>
 internal sealed class ClientWindow : Form
@@ -74,8 +74,8 @@ internal sealed class ClientWindow : Form
         tree.ContextMenuStrip = context;
         tree.NodeMouseClick += (_, e) => { if (e.Button == MouseButtons.Right) tree.SelectedNode = e.Node; };
         tree.NodeMouseDoubleClick += (_, e) => { tree.SelectedNode = e.Node; if (Selected is { } pc) Run(() => Connect(pc)); };
-        tree.AfterCollapse += (_, e) => Collapse(e.Node, true);
-        tree.AfterExpand += (_, e) => Collapse(e.Node, false);
+        tree.AfterCollapse += (_, e) => SaveCollapsed(e.Node, true);
+        tree.AfterExpand += (_, e) => SaveCollapsed(e.Node, false);
         // Dragging orders the list: a PC dropped on a PC goes before it in that PC's group, on a
         // group header to the end of that group, on empty space to the end of the ungrouped PCs; a
         // group goes before the group it is dropped on, or last.
@@ -101,7 +101,7 @@ internal sealed class ClientWindow : Form
             if (updateResult is not null)
                 Run(() => MessageBox.Show(this, ViewerUpdateInstaller.ReadState(updateResult)?.Message ?? L.T("Rezultatul actualizării nu a fost găsit."), L.T("ValnoZa — actualizare Viewer")));
         };
-        // Closing waits for every camera thread to end before the window really closes.
+        // Closing waits for every viewer window thread to end before the window really closes.
         FormClosing += async (_, e) => {
             timer.Stop(); lifetime.Cancel();
             if (threads.Count == 0) return;
@@ -140,13 +140,13 @@ internal sealed class ClientWindow : Form
         tree.EndUpdate(); filling = false;
     }
 
-    void Texts()
+    void RefreshLines()
     {
         if (IsDisposed) return;
         foreach (TreeNode group in tree.Nodes) foreach (TreeNode node in group.Nodes) node.Text = Line((SavedPc)node.Tag!);
     }
 
-    void Collapse(TreeNode? node, bool collapsed)
+    void SaveCollapsed(TreeNode? node, bool collapsed)
     {
         if (filling || node?.Tag is not PcGroup { Id.Length: > 0 } group) return;
         Run(() => { organization.SetCollapsed(group.Id, collapsed); Stage(); });
@@ -165,7 +165,7 @@ internal sealed class ClientWindow : Form
             await Task.WhenAll(profiles.Computers.Select(async pc => {
                 try { reachability[pc.Id] = await check(pc, lifetime.Token); } catch (Exception) { }
             }));
-            Texts();
+            RefreshLines();
         }
         finally { checking = false; }
     }
@@ -259,7 +259,7 @@ internal sealed class ClientWindow : Form
             value => Save(id, p => p with { UseH264 = value }), value => Save(id, p => p with { ActualSize = value }),
             value => Save(id, p => p with { Monitor = value })));
         threads[id] = thread;
-        thread.AudioStateChanged += () => OnUi(Texts);
+        thread.AudioStateChanged += () => OnUi(RefreshLines);
         thread.Start();
         Ended(id, thread);
     }
@@ -272,7 +272,7 @@ internal sealed class ClientWindow : Form
         (t.Key == pc.Id || profiles.Computers.FirstOrDefault(p => p.Id == t.Key)?.SharesEnrollment(pc) == true)).Select(t => t.Value).FirstOrDefault();
 
     /// <summary>
-    /// Runs on the camera thread; Invoke carries a failed save back as an exception, so the camera
+    /// Runs on the viewer window thread; Invoke carries a failed save back as an exception, so the camera
     /// window rolls its choice back.
     /// </summary>
     void Save(string id, Func<SavedPc, SavedPc> change) => Invoke(() => {
@@ -285,7 +285,7 @@ internal sealed class ClientWindow : Form
         try { await thread.Completion; }
         catch (Exception exception) { if (!IsDisposed) MessageBox.Show(this, exception.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         if (threads.GetValueOrDefault(id) == thread) threads.Remove(id);
-        Texts();
+        RefreshLines();
     }
 
     async Task CloseAll()

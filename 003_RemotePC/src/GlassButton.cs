@@ -147,12 +147,12 @@ internal sealed class GlassButton : Button
             using var focus = new Pen(Color.FromArgb(Focused ? 200 : 90, 50, 128, 228), 1.5f * scale);
             g.DrawPath(focus, path);
         }
-        var text = Rectangle.Round(r);
-        text.Inflate((int)(-5 * scale), 0);
+        var textBounds = Rectangle.Round(r);
+        textBounds.Inflate((int)(-5 * scale), 0);
         // Pressed text moves down by at least one pixel at any DPI.
-        if (pressed && Enabled) text.Offset(0, (int)Math.Max(1, scale));
+        if (pressed && Enabled) textBounds.Offset(0, (int)Math.Max(1, scale));
         var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis;
         if (!UseMnemonic) flags |= TextFormatFlags.NoPrefix; else if (!ShowKeyboardCues) flags |= TextFormatFlags.HidePrefix;
-        TextRenderer.DrawText(g, Text, Font, text, Enabled ? Color.FromArgb(31, 49, 74) : Color.FromArgb(120, 128, 141), flags);
+        TextRenderer.DrawText(g, Text, Font, textBounds, Enabled ? SettingsPaint.Ink : Color.FromArgb(120, 128, 141), flags);
     }
 }

@@ -47,11 +47,11 @@ internal sealed class GpuFrameRenderer : IDisposable
             {
                 // Clipping to the viewport keeps the scaled image inside the visible area.
                 context.PushAxisAlignedClip(new Vortice.RawRectF(viewport.Left, viewport.Top, viewport.Right, viewport.Bottom), AntialiasMode.Aliased);
-                var magnifying = bounds.Width < bitmap.Width || bounds.Height < bitmap.Height;
+                var shrinking = bounds.Width < bitmap.Width || bounds.Height < bitmap.Height;
                 // Actual size uses NearestNeighbor. Otherwise, if the drawn bounds are smaller
                 // than the bitmap in either direction, it uses HighQualityCubic. If not, smooth
                 // selects Linear, and NearestNeighbor is used otherwise.
-                var interpolation = actualSize ? InterpolationMode.NearestNeighbor : magnifying || smooth ? magnifying ? InterpolationMode.HighQualityCubic : InterpolationMode.Linear : InterpolationMode.NearestNeighbor;
+                var interpolation = actualSize ? InterpolationMode.NearestNeighbor : shrinking || smooth ? shrinking ? InterpolationMode.HighQualityCubic : InterpolationMode.Linear : InterpolationMode.NearestNeighbor;
                 context.DrawBitmap(source, new Vortice.RawRectF(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom), 1, interpolation);
                 context.PopAxisAlignedClip();
             }

@@ -38,7 +38,7 @@ public sealed class NativeConnection : IDisposable {
             uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0 ||
             uri.AbsolutePath != "/")
             throw new ArgumentException(L.T("Introdu un IP sau nume de PC, opțional :7443. Conexiunile folosesc numai HTTPS."));
-        return new UriBuilder(uri) { Port = uri.IsDefaultPort ? 7443 : uri.Port }.Uri;
+        return new UriBuilder(uri) { Port = uri.IsDefaultPort ? HostApi.Port : uri.Port }.Uri;
     }
 
     public static string NormalizePin(string pin) {
@@ -79,7 +79,7 @@ public sealed class NativeConnection : IDisposable {
         // The device credential is sent as a cookie, so responses that set it again update the
         // value Credential reads.
         if (!string.IsNullOrEmpty(credential))
-            cookies.Add(address, new Cookie("__Host-RemotePCDevice", credential, "/") {
+            cookies.Add(address, new Cookie(HostApi.DeviceCookie, credential, "/") {
                 Secure = true,
                 HttpOnly = true
             });
@@ -93,19 +93,19 @@ public sealed class NativeConnection : IDisposable {
     /// Read after Pair to obtain the credential the agent issued; throws if the agent never set the
     /// cookie.
     /// </summary>
-    public string Credential => cookies.GetCookies(address)["__Host-RemotePCDevice"]?.Value
+    public string Credential => cookies.GetCookies(address)[HostApi.DeviceCookie]?.Value
         ?? throw new InvalidOperationException(L.T("Agentul nu a trimis autorizația clientului."));
 
     async Task<HttpResponseMessage> Request(
         string path, object body = null, bool get = false, CancellationToken cancellation = default) {
-        using var http = new HttpRequestMessage(get ? HttpMethod.Get : HttpMethod.Post, "api/" + path);
+        using var request = new HttpRequestMessage(get ? HttpMethod.Get : HttpMethod.Post, "api/" + path);
         // HttpContent bodies (update chunks) are sent as they are; any other object is serialized
         // as JSON.
         if (body is not null)
-            http.Content = body as HttpContent ?? JsonContent.Create(body);
+            request.Content = body as HttpContent ?? JsonContent.Create(body);
         HttpResponseMessage response;
         try {
-            response = await this.http.SendAsync(http, cancellation);
+            response = await http.SendAsync(request, cancellation);
         } catch (HttpRequestException) when (rejectedCertificate) {
             throw new AccessException(495,
                 L.T("Certificatul PC-ului s-a schimbat sau a expirat. Conexiunea a fost blocată; verifică identitatea pe gazdă."));

@@ -14,6 +14,6 @@ internal sealed record PcOrganization
     /// Dashboard ordering of computers.
     /// </summary>
     public List<string> Order { get; init; } = [];
-    /// <summary>computer GlobalId → group Id.</summary>
+    /// <summary>SavedPc Id → PcGroup Id.</summary>
     public Dictionary<string, string> Membership { get; init; } = [];
 }

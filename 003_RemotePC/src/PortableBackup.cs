@@ -20,9 +20,8 @@ internal static class PortableBackup
 
 	internal static void ValidatePassword(string password)
 	{
-		int length = password.Length;
 		// The whitespace check rejects a password that is 12 or more spaces only.
-		if (length is < 12 or > 256 || string.IsNullOrWhiteSpace(password)) throw new ArgumentException(L.T("Alege o parolă de 12–256 de caractere. Poți folosi o propoziție ușor de reținut."));
+		if (password.Length is < 12 or > 256 || string.IsNullOrWhiteSpace(password)) throw new ArgumentException(L.T("Alege o parolă de 12–256 de caractere. Poți folosi o propoziție ușor de reținut."));
 	}
 	internal static byte[] Seal<T>(T value, string password, BackupKind kind)
 	{
@@ -73,9 +72,8 @@ internal static class PortableBackup
 			using var aes = new AesGcm(key, TagSize);
 			try { aes.Decrypt(header[46..58], data.AsSpan(HeaderSize, cipherLength), data.AsSpan(HeaderSize + cipherLength, TagSize), json, header); }
 			catch (CryptographicException) { throw new InvalidDataException(L.T("Parola este greșită sau backupul a fost modificat/deteriorat. Datele existente nu au fost înlocuite.")); }
-			T? entries = JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { MaxDepth = 16 });
 			// A JSON literal null deserialises to null and is reported as an empty backup.
-			return entries ?? throw new InvalidDataException(L.T("Backupul este gol."));
+			return JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { MaxDepth = 16 }) ?? throw new InvalidDataException(L.T("Backupul este gol."));
 		}
 		finally { CryptographicOperations.ZeroMemory(key); CryptographicOperations.ZeroMemory(json); }
 	}

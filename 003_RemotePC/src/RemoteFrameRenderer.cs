@@ -63,11 +63,11 @@ static class RemoteFrameRenderer
                 var hdc = graphics.GetHdc();
                 try
                 {
-                    const int srcReadWrite = 0x00CC0020; // SRCCOPY
+                    const int SrcCopy = 0x00CC0020;
                     // Mode 3 when the copy keeps or enlarges the size, and mode 4 (halftone) when
                     // any axis shrinks.
-                    var exactCopy = target.Width >= bitmap.Width && target.Height >= bitmap.Height;
-                    var old = SetStretchBltMode(hdc, exactCopy ? 3 : 4); // COLORONCOLOR / HALFTONE
+                    var notShrinking = target.Width >= bitmap.Width && target.Height >= bitmap.Height;
+                    var oldMode = SetStretchBltMode(hdc, notShrinking ? 3 : 4); // COLORONCOLOR / HALFTONE
                     // Halftone mode needs the brush origin reset after it is set; both the mode
                     // and the origin are put back so the caller's DC is left unchanged.
                     SetBrushOrgEx(hdc, 0, 0, out var oldBrushOrigin);
@@ -75,12 +75,12 @@ static class RemoteFrameRenderer
                     {
                         var result = StretchDIBits(
                             hdc, target.X, target.Y, target.Width, target.Height,
-                            0, 0, bitmap.Width, bitmap.Height, data.Scan0, ref info, 0, srcReadWrite);
+                            0, 0, bitmap.Width, bitmap.Height, data.Scan0, ref info, 0, SrcCopy);
                         drawn = result != 0 && result != -1; // 0=unspecified failure; -1=GDI_ERROR
                     }
                     finally
                     {
-                        SetStretchBltMode(hdc, old);
+                        SetStretchBltMode(hdc, oldMode);
                         SetBrushOrgEx(hdc, oldBrushOrigin.X, oldBrushOrigin.Y, out _);
                     }
                 }

@@ -245,7 +245,7 @@ public sealed class RemoteViewWindow : Form
         updateButton.Click+=(_,_)=>{ using var update=new HostUpdateWindow(connection, pcName);update.ShowDialog(this); };
         var transfer=new GlassButton { Name="TransferFiles", Text=L.T("Transfer fișiere…"), AutoSize=true, Padding=new(8) };
         transfer.Click+=(_,_)=>{using var transferWindow=new FileTransferWindow(connection,pcName);transferWindow.ShowDialog(this);};
-        bool rememberedVideo, restoringVideo=false;rememberedVideo=pc.UseH264;
+        bool rememberedVideo=pc.UseH264, restoringVideo=false;
         videoToggle.Checked=rememberedVideo;videoToggle.CheckedChanged+=async (_,_)=>
         {
             if(restoringVideo)return;
@@ -294,7 +294,7 @@ public sealed class RemoteViewWindow : Form
                 float scale=DeviceDpi/96f;
                 // Logical pixels are rounded up for the DPI. At 144 DPI the scale is 1.5, so
                 // Scaled(245) gives ceil(367.5) = 368.
-                int Scaled(int value)=>(int)Math.Ceiling((double)(value*scale));
+                int Scaled(int value)=>(int)Math.Ceiling(value*scale);
                 top.SuspendLayout();
                 settings.Text=L.T("Setări");
                 status.AutoSize=false;status.AutoEllipsis=true;
@@ -449,7 +449,7 @@ public sealed class RemoteViewWindow : Form
             if(e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu or Keys.LWin or Keys.RWin) { e.SuppressKeyPress=true;return; }
             bool shortcut = e.Control || e.Alt || e.KeyCode is Keys.Back or Keys.Tab or Keys.Enter or Keys.Escape or Keys.PageUp or Keys.PageDown
                 or Keys.End or Keys.Home or Keys.Left or Keys.Up or Keys.Right or Keys.Down or Keys.Insert or Keys.Delete;
-            bool functionKey = (int)e.KeyCode >= (int)Keys.F1 && (int)e.KeyCode <= (int)Keys.F24;
+            bool functionKey = e.KeyCode >= Keys.F1 && e.KeyCode <= Keys.F24;
             // Plain printable keys are left to KeyPress, which sends them as text so the remote
             // keyboard layout does not affect them.
             if(!shortcut && !functionKey) return;
@@ -531,12 +531,12 @@ public sealed class RemoteViewWindow : Form
                 {
                     // The connection version is captured so a reply that arrives after a reconnect
                     // is dropped instead of being applied to the new session's buffer.
-                    int epoch=connectionVersion;
+                    int session=connectionVersion;
                     try
                     {
                         var feed=await connection.Chat(chatBuffer.Cursor,chatBuffer.Store,lifetime.Token);
                         if(closing)return;
-                        if(!connected||epoch!=connectionVersion)continue;
+                        if(!connected||session!=connectionVersion)continue;
                         // When the host reports a different store, every message counts as new
                         // against a baseline of 0.
                         long previous=feed.Store==chatBuffer.Store?chatBuffer.Cursor:0;
@@ -914,10 +914,10 @@ public sealed class RemoteViewWindow : Form
                 var monitor=monitors[i];options.Add(new(L.T("Monitor")+" "+(i+1), $"{monitor.Width} × {monitor.Height}"+(monitor.Primary?" · "+L.T("Principal"):"")));values.Add(monitor.Id);
             }
             // "All monitors" is offered only when there is more than one monitor.
-            if(monitors.Length>1){options.Add(new(L.T("Toate monitoarele"), L.T("Desktop complet")));values.Add("all");}
+            if(monitors.Length>1){options.Add(new(L.T("Toate monitoarele"), L.T("Desktop complet")));values.Add(DesktopMonitors.All);}
             monitorChoices=values.ToArray();monitorSelector.SetOptions(options.ToArray());
             // An unknown saved preference falls back to index 0, the primary monitor.
-            int selected=values.IndexOf(preferredMonitor);monitorSelector.SelectedIndex=Math.Max(0,selected);
+            monitorSelector.SelectedIndex=Math.Max(0,values.IndexOf(preferredMonitor));
             connection.Monitor=monitorChoices[monitorSelector.SelectedIndex];
         }
         finally{loadingMonitors=false;}
@@ -976,7 +976,7 @@ public sealed class RemoteViewWindow : Form
             var route=ViewerVideoRoute.ForAddress(videoHostAddress);
             // Hosts without video profiles are asked for the FullHd profile and are sent no
             // profile in the request.
-            var videoQuality=(ImageQuality)(VideoProfile.Supported(connection.HostVersion)?(int)ActiveQuality:(int)ImageQuality.FullHd);
+            var videoQuality=VideoProfile.Supported(connection.HostVersion)?ActiveQuality:ImageQuality.FullHd;
             candidate=new(route?.LocalAddress,videoQuality);
             string localSdp=await VideoPeer.Local(candidate.Peer,true);
             attempt.Token.ThrowIfCancellationRequested();
@@ -1062,8 +1062,7 @@ public sealed class RemoteViewWindow : Form
     }
     void TryContinuityFrame(VideoReceiver receiver,CancellationToken sessionToken)
     {
-        bool minimized=ImagePaused;
-        if(!continuityWork.IsCompleted||minimized||transitionPaused||Environment.TickCount64<nextContinuityAt||
+        if(!continuityWork.IsCompleted||ImagePaused||transitionPaused||Environment.TickCount64<nextContinuityAt||
             Environment.TickCount64-receiver.LastFrameAt<250)return;
         continuityWork=ReadContinuityFrame(receiver,connectionVersion,sessionToken);
     }

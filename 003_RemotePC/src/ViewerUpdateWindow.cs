@@ -63,12 +63,12 @@ sealed class ViewerUpdateWindow : Form
             // any failure lands in the catch and leaves the archive null.
             var result = await Task.Run(() => {
                 ViewerUpdateInstaller.CopyArchive(open.FileName, copied);
-                var m = UpdatePackage.ReadArchive(copied, viewer: true); UpdatePackage.RequireNewer(m, typeof(ClientWindow).Assembly.GetName().Version!, true);
-                return (m.Version, ViewerUpdateInstaller.Hash(copied));
+                var manifest = UpdatePackage.ReadArchive(copied, viewer: true); UpdatePackage.RequireNewer(manifest, typeof(ClientWindow).Assembly.GetName().Version!, true);
+                return (manifest.Version, Hash: ViewerUpdateInstaller.Hash(copied));
             });
             // The hash is taken from the local copy, so the helper can detect a change to the file
             // between verification and preparation.
-            archive = copied; version = result.Version; archiveHash = result.Item2;
+            archive = copied; version = result.Version; archiveHash = result.Hash;
             status.Text = L.F($"Pachet verificat: ValnoZa Viewer {version}\n\nApasă «Instalează și redeschide Viewerul», apoi acceptă confirmarea Windows.\n\nSe creează un backup local al setărilor și se păstrează programul vechi pentru recuperare. Gazdele nu sunt actualizate.");
         }
         catch (Exception exception) { status.Text = L.T("Pachetul nu poate fi folosit: ") + exception.Message; }
@@ -94,15 +94,15 @@ sealed class ViewerUpdateWindow : Form
             while (wait.Elapsed < TimeSpan.FromMinutes(4))
             {
                 var exited = helper.HasExited;
-                var progress = ViewerUpdateInstaller.ReadState(id);
-                if (progress != null)
+                var state = ViewerUpdateInstaller.ReadState(id);
+                if (state != null)
                 {
-                    status.Text = progress.Message;
+                    status.Text = state.Message;
                     // Only "ready" closes with OK and exposes PreparedJob; Working(false) comes
                     // first because the closing handler rejects closes while busy.
-                    if (progress.Phase == "ready") { PreparedJob = id; Working(false); DialogResult = DialogResult.OK; Close(); return; }
+                    if (state.Phase == "ready") { PreparedJob = id; Working(false); DialogResult = DialogResult.OK; Close(); return; }
                     // Any other terminal phase reports the helper's own message as the failure.
-                    if (ViewerUpdateInstaller.Terminal(progress.Phase)) throw new IOException(progress.Message);
+                    if (ViewerUpdateInstaller.Terminal(state.Phase)) throw new IOException(state.Message);
                 }
                 // Exit is sampled before the state is read, so a helper that wrote "ready" and then
                 // quit still counts as prepared.

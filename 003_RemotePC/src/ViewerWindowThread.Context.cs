@@ -4,10 +4,10 @@ namespace RemotePC;
 
 partial class ViewerWindowThread
 {
-    sealed partial class CameraContext
+    sealed partial class ViewerWindowContext
     {
-        /// <summary>The window is the context's main form, so closing it ends the camera thread's loop.</summary>
-        internal CameraContext(RemoteViewWindow form) : base(form)
+        /// <summary>The window is the context's main form, so closing it ends the viewer window thread's loop.</summary>
+        internal ViewerWindowContext(RemoteViewWindow form) : base(form)
         {
             this.form = form;
         }

@@ -29,7 +29,7 @@ sealed partial class ViewerWindowThread
     {
         var thread = new Thread(Run) {
             IsBackground = true,
-            Name = "RemotePC camera UI"
+            Name = "RemotePC viewer UI"
         };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -51,7 +51,7 @@ sealed partial class ViewerWindowThread
                 Volatile.Write(ref activeAudio, (int)source);
                 AudioStateChanged?.Invoke();
             };
-            using var context = new CameraContext(form);
+            using var context = new ViewerWindowContext(form);
             form.FormClosing += (_, e) => {
                 // A cancelled BeginInvoke close would otherwise remain queued and
                 // close an immediately reopened window during a storm of Alt+←→R.
@@ -133,7 +133,7 @@ sealed partial class ViewerWindowThread
             Post(form => form.Close(), whenClosing: true);
     }
 
-    sealed partial class CameraContext : ApplicationContext
+    sealed partial class ViewerWindowContext : ApplicationContext
     {
         RemoteViewWindow form;
         internal Exception? Failure { get; private set; }

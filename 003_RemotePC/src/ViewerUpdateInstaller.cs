@@ -70,7 +70,7 @@ namespace RemotePC {
 			foreach(string arg in args)si.ArgumentList.Add(arg);
 			return si;
 		}
-		static Process Start(string exe,params string[] args){var process=Process.Start(ChildStartInfo(exe,args))??throw new IOException(L.T("Procesul de actualizare nu a pornit."));return process;}
+		static Process Start(string exe,params string[] args)=>Process.Start(ChildStartInfo(exe,args))??throw new IOException(L.T("Procesul de actualizare nu a pornit."));
 		static void TaskCommand(params string[] args){using var process=Start(Path.Combine(Environment.SystemDirectory,"schtasks.exe"),args);if(!process.WaitForExit(30000)){process.Kill();throw new IOException(L.T("Windows nu a răspuns la pregătirea recuperării."));}if(process.ExitCode!=0)throw new IOException(L.T("Windows nu a putut pregăti recuperarea actualizării."));}
 		static void DeleteTask(string id){try{TaskCommand("/Delete","/TN","RemotePC-ViewerRecovery-"+id,"/F");}catch{}}
 		static void RequireRunner(string id){string expected=Path.Combine(Job(id),"runner");if(!Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).Equals(expected,StringComparison.OrdinalIgnoreCase))throw new IOException(L.T("Actualizatorul nu rulează din directorul protejat."));UpdatePackage.NoLinks(Root);}

@@ -130,8 +130,8 @@ public sealed class RemoteScreen : Control
         float area = Math.Min(bounds.Width, Viewport.Width) * Math.Min(bounds.Height, Viewport.Height);
         // Hysteresis: GPU starts only at 250,000 visible pixels but stays on down to 190,000, so
         // resizing near one threshold does not keep recreating the handle.
-        float enterArea = gpuSelected ? 190_000 : 250_000;
-        bool useGpu = !SoftwareRendering && gpuFailure == null && area >= enterArea;
+        float requiredArea = gpuSelected ? 190_000 : 250_000;
+        bool useGpu = !SoftwareRendering && gpuFailure == null && area >= requiredArea;
         if (useGpu == gpuSelected || IsDisposed || Disposing) return;
         gpuSelected = useGpu;
         if (IsHandleCreated)
